@@ -1,0 +1,4 @@
+namespace GarleTro
+{
+    public delegate void InstallIxneviaSetupCallback(eIxneviaInstallationResult result);
+}

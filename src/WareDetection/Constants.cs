@@ -1,0 +1,7 @@
+namespace GarleTro.WareDetection
+{
+    public static class Constants
+    {
+        public static readonly string kSteamappsPathPart = "steam\\steamapps";
+    }
+}

@@ -1,0 +1,7 @@
+namespace GarleTro.WareDetection
+{
+    public interface IGameHintDiscoverer
+    {
+        bool Discover(Game game, GameDetectionHint hint);
+    }
+}

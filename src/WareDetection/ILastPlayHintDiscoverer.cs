@@ -1,0 +1,9 @@
+using System;
+
+namespace GarleTro.WareDetection
+{
+    public interface ILastPlayHintDiscoverer
+    {
+        DateTime GetLastPlayTime(String path, String key);
+    }
+}

@@ -1,0 +1,8 @@
+namespace GarleTro
+{
+    public enum eCulture
+    {
+        English = 0,
+        Russian,
+    };
+}
