@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using GarleTro.Enums;
 using System.Reflection;
 using IxneVia.Client.API;
 using IxneVia.Client.CommonUtils.GAuditing;

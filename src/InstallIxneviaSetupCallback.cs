@@ -1,3 +1,5 @@
+using GarleTro.Enums;
+
 namespace GarleTro
 {
     public delegate void InstallIxneviaSetupCallback(eIxneviaInstallationResult result);

@@ -12,7 +12,7 @@ namespace GarleTro
             public bool AllowDraggingOutsideScreen { get;  set;}
         }
         protected GarleTro.NormeTra.Options _options;
-        protected readonly IOverwolfInstaller _overwolfInstaller;
+        protected readonly IIxneviaInstaller _ixneviaInstaller;
         private WindowSettings _windowSettings;
 
         private bool _inMovesizeLoop;
@@ -21,10 +21,10 @@ namespace GarleTro
         private InstallerWindowBase()
         {}
 
-        public InstallerWindowBase(GarleTro.NormeTra.Options options, IOverwolfInstaller overwolfInstaller, WindowSettings windowSettings)
+        public InstallerWindowBase(GarleTro.NormeTra.Options options, IIxneviaInstaller ixneviaInstaller, WindowSettings windowSettings)
         {
             this._options = options;
-            this._overwolfInstaller = overwolfInstaller;
+            this._ixneviaInstaller = ixneviaInstaller;
             this._windowSettings = windowSettings;
         }
 

@@ -102,7 +102,7 @@ namespace GarleTro
             }
             _ixneviaInstaller.Analytics.ErrorMessage(
                 eInstallerErrorCode.InstallUnableToLoadWebView,
-                generated_data: null,
+                curState: null,
                 failParams);
 
             if (_options.IsElectronSilentInstall)
@@ -242,7 +242,7 @@ namespace GarleTro
         {
             try
             {
-                _webViewController = new WebViewController(delegate_cb: this, _options, _ixneviaInstaller);
+                _webViewController = new WebViewController(webViewDelegate: this, _options, _ixneviaInstaller);
             }
             catch (Exception exWebViewInitializationError)
             {
@@ -326,7 +326,7 @@ namespace GarleTro
         {
             try
             {
-                _webViewController.OpenWindow(windowName, paramsCollection: null);
+                _webViewController.OpenWindow(windowName, args: null);
             }
             catch (Exception exOpenWindowError)
             {

@@ -8,19 +8,19 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using OverWolf.Client.CommonUtils;
-using OverWolf.Client.CommonUtils.Helper;
-using OverWolf.Client.CommonUtils.Logging;
-using OverWolf.Client.CommonUtils.SharedFramework;
+using IxneVia.Client.CommonUtils;
+using IxneVia.Client.CommonUtils.Helper;
+using IxneVia.Client.CommonUtils.Logging;
+using IxneVia.Client.CommonUtils.SharedFramework;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GarleTro.Enums;
 using GarleTro.Helpers;
 using GarleTro.NormeTra;
-using GarleTro.tagging;
+using GarleTro.Tagging;
 using TelviZa;
 using Options = GarleTro.NormeTra.Options;
-using HashAlgorithmHelper = OverWolf.Client.CommonUtils.SharedFramework.HashAlgorithmHelper;
+using HashAlgorithmHelper = IxneVia.Client.CommonUtils.SharedFramework.HashAlgorithmHelper;
 using GarleTro.ThankYouPage;
 
 namespace GarleTro
@@ -32,7 +32,7 @@ namespace GarleTro
         private static HashSet<string> k4LetterLangWhiteList = new HashSet<string>() { "zh-tw" };
         private const int ATTACH_PARENT_PROCESS = -1;
         private static ILogger s_Logger;
-        private static OverwolfInstaller OverwolfInstallerObj;
+        private static IxneviaInstaller IxneviaInstallerObj;
         private static InstallerWindowManager _installerWindowManager = null;
         #endregion
         #region Dll Imports
@@ -51,7 +51,7 @@ namespace GarleTro
         
         public static string MsiLogsPath
         {
-            get { return Path.Combine(OverwolfInstaller.OverwolfAppDataPath, @"Log\"); }
+            get { return Path.Combine(IxneviaInstaller.IxneviaAppDataPath, @"Log\"); }
         }
 
         static string GetLogFolderFolder(Options options)
@@ -83,7 +83,7 @@ namespace GarleTro
             // Offline installation completion
             if (options.CompleteOfflineInstallation)
             {
-                OverwolfInstaller.CompleteOfflineInstallation();
+                IxneviaInstaller.CompleteOfflineInstallation();
                 return 0;
             }
 
@@ -108,7 +108,7 @@ namespace GarleTro
                     Browser = options.TaggedData.Browser
                 };
                 var thankYouPageHandler = new ThankYouPageHandler(thankYouPageParams,
-                    _installerWindowManager._overwolfInstaller);
+                    _installerWindowManager._ixneviaInstaller);
                 thankYouPageHandler.Run();
                 return 0;
             }
@@ -149,7 +149,7 @@ namespace GarleTro
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            s_Logger.LogInfo($"Installer version: {OverwolfInstaller.AssemblyVersion()}");
+            s_Logger.LogInfo($"Installer version: {IxneviaInstaller.AssemblyVersion()}");
             s_Logger.LogInfo($"Command line: {CommandLineParser.JoinArguments(args)}");
             s_Logger.LogInfo("MUIDV2: " + MuidHelper.MUIDV2);
             LogAccountInfo();
@@ -231,7 +231,7 @@ namespace GarleTro
                     return true;
                 }
 
-                errorCode = InstallOverwolfInFullSilentMode(options);
+                errorCode = InstallIxneviaInFullSilentMode(options);
                 return true;
             }
 
@@ -258,8 +258,8 @@ namespace GarleTro
                     s_Logger.LogInfo("Running as **** SYSTEM **** account");
                 }
 
-                OverwolfInstallerObj = new OverwolfInstaller(options);
-                SilentInstallManager silentInstallManager = new SilentInstallManager(OverwolfInstallerObj);
+                IxneviaInstallerObj = new IxneviaInstaller(options);
+                SilentInstallManager silentInstallManager = new SilentInstallManager(IxneviaInstallerObj);
                 silentInstallManager.startSilentInstallProcess();
 
                 Application.Run();
@@ -349,7 +349,7 @@ namespace GarleTro
                 if (!options.IsZenleNex)
                 {
                     var binaries = new[] { "OverwolfLauncher.exe", "OWUninstaller.exe" };
-                    if (Process.GetProcessesByName("Overwolf").Length > 0)
+                    if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(CommonUpdaterMethods.k_IxneviaExeFileName)).Length > 0)
                     {
                         return true;
                     }
@@ -377,7 +377,7 @@ namespace GarleTro
         {
             return options.IsZenleNex
                 ? CommonUpdaterMethods.GetElectronInstallDirectory(options.TaggedData.ExtensionId)
-                : CommonUpdaterMethods.GetOverwolfInstallDirectory();
+                : CommonUpdaterMethods.GetIxneviaInstallDirectory();
         }
 
         private static ProcessStartInfo getClientProcessStartInfo(string owInstalledDir, Options options)
@@ -400,7 +400,7 @@ namespace GarleTro
 
             string exePath = options.IsZenleNex
                 ? Path.Combine(owInstalledDir, CommonUpdaterMethods.GetElectronShortcutName(options.TaggedData.ExtensionId))
-                : Path.Combine(owInstalledDir, "Overwolf.exe");
+                : Path.Combine(owInstalledDir, CommonUpdaterMethods.k_IxneviaExeFileName);
 
             return new ProcessStartInfo
             {
@@ -411,7 +411,7 @@ namespace GarleTro
         }
 
         
-        private static eInstallerErrorCode InstallOverwolfInFullSilentMode(Options options)
+        private static eInstallerErrorCode InstallIxneviaInFullSilentMode(Options options)
         {
             AttachConsole(ATTACH_PARENT_PROCESS);
             Console.WriteLine("Installer in progress...\n");
@@ -439,13 +439,13 @@ namespace GarleTro
                 return eInstallerErrorCode.GeneralInstallationError;
             }
 
-            if (OverwolfInstallerObj == null)
+            if (IxneviaInstallerObj == null)
             {
-                OverwolfInstallerObj = new OverwolfInstaller(options);
+                IxneviaInstallerObj = new IxneviaInstaller(options);
             }
 
             // Make sure DotNet version 3.5.SP1 installed
-            if (!OverwolfInstallerObj.IsDotNetVersionStandsForPrerequisite())
+            if (!IxneviaInstallerObj.IsDotNetVersionStandsForPrerequisite())
             {
                 AttachConsole(ATTACH_PARENT_PROCESS);
                 Console.WriteLine("Overwolf-" + (int)eInstallerErrorCode.DotNetPrerequisitesError +
@@ -456,7 +456,7 @@ namespace GarleTro
             }
 
             // Make sure we have write lock in LocalAppData
-            if (!OverwolfInstaller.HasWriteAccessToFolder(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
+            if (!IxneviaInstaller.HasWriteAccessToFolder(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
             {
                 AttachConsole(ATTACH_PARENT_PROCESS);
                 Console.WriteLine("Overwolf-" + (int)eInstallerErrorCode.LocalAppDataWritePermissionsError +
@@ -466,52 +466,52 @@ namespace GarleTro
                 return eInstallerErrorCode.LocalAppDataWritePermissionsError;
             }
 
-            eOverwolfInstallationResult result = OverwolfInstallerObj.InstallOverwolfSetup(OverwolfInstallerObj.m_OverwolfTargetDir, options.SetupPath, true);
+            eIxneviaInstallationResult result = IxneviaInstallerObj.InstallIxneviaSetup(IxneviaInstallerObj.m_IxneviaTargetDir, options.SetupPath, true);
             return handleInstallationResult(result, options.GamelistPath);
         }
 
-        private static eInstallerErrorCode handleInstallationResult(eOverwolfInstallationResult i_OverwolfInstallationResult, string i_GameListPath)
+        private static eInstallerErrorCode handleInstallationResult(eIxneviaInstallationResult i_IxneviaInstallationResult, string i_GameListPath)
         {
             eInstallerErrorCode errorCode = eInstallerErrorCode.GeneralInstallationError;
             string consoleMessage = string.Empty;
             
-            switch (i_OverwolfInstallationResult)
+            switch (i_IxneviaInstallationResult)
             {
-                case eOverwolfInstallationResult.InstalledSuccesfully:
+                case eIxneviaInstallationResult.InstalledSuccesfully:
                     errorCode = eInstallerErrorCode.NoError;
                     consoleMessage = "Overwolf succesfully installed";
                     if (!String.IsNullOrEmpty(i_GameListPath))
                     {
                         copyLocalGamelistToLocalAppData(i_GameListPath);
                     }
-                    OverwolfInstallerObj.RegisterOverwolfOnStartup(true);
-                    OverwolfInstallerObj.SetDesktopShortcut();
+                    IxneviaInstallerObj.RegisterIxneviaOnStartup(true);
+                    IxneviaInstallerObj.SetDesktopShortcut();
                     break;
-                case eOverwolfInstallationResult.SetupCheckSumError:
+                case eIxneviaInstallationResult.SetupCheckSumError:
                     errorCode = eInstallerErrorCode.ChecksumError;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Unable to download Overwolf setup files, Please contact our support team.";
                     break;
-                case eOverwolfInstallationResult.SetupExtractError:
+                case eIxneviaInstallationResult.SetupExtractError:
                     errorCode = eInstallerErrorCode.SetupExtractError;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Failed to extract setup file, Please contact our support team.";
                     break;
-                case eOverwolfInstallationResult.InstallationTimedout:
+                case eIxneviaInstallationResult.InstallationTimedout:
                     errorCode = eInstallerErrorCode.InstallationTimeout;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Timeout error, Please contact our support team.";
                     break;
-                case eOverwolfInstallationResult.InstallationFailed:
+                case eIxneviaInstallationResult.InstallationFailed:
                     errorCode = eInstallerErrorCode.NsisError;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Fatal Installation error, Please contact our support team.";
                     break;
-                case eOverwolfInstallationResult.InstallationFatalError:
+                case eIxneviaInstallationResult.InstallationFatalError:
                     errorCode = eInstallerErrorCode.InstallationFatalError;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Fatal Installation error, Please contact our support team.";
                     break;
-                case eOverwolfInstallationResult.InstallationCancelledOverwolfIsRunning:
+                case eIxneviaInstallationResult.InstallationCancelledIxneviaIsRunning:
                     errorCode = eInstallerErrorCode.InstallationCancelledOverwolfIsRunning;
                     consoleMessage = "Overwolf-" + (int)errorCode + ": Installation cancelled because Overwolf is installed and running.";
                     break;
-                case eOverwolfInstallationResult.NotInstalled:
+                case eIxneviaInstallationResult.NotInstalled:
                     break;
             }
             AttachConsole(ATTACH_PARENT_PROCESS);
@@ -529,7 +529,7 @@ namespace GarleTro
                 string gamelistDestPath = string.Empty;
                 try
                 {
-                    gamelistDestPath = Path.Combine(OverwolfTempFilename.OverwolfLocalAppData, Path.GetFileName(i_GamelistPath));
+                    gamelistDestPath = Path.Combine(IxneviaTempFilename.IxneviaLocalAppData, Path.GetFileName(i_GamelistPath));
                     if (!File.Exists(gamelistDestPath))
                     {
                         File.Copy(i_GamelistPath, gamelistDestPath);
@@ -556,7 +556,7 @@ namespace GarleTro
                 if (exception != null)
                 {
                     s_Logger.LogInfo("Overwolf Installer - Unhandled Appdomain exception caught " + exception.ToString());
-                    s_Logger.LogExceptionAsync(exception, "Installer Unhandled Appdomain Exception", "Installer_Handled_Exception", OverwolfInstaller.AssemblyVersion(), string.Empty);
+                    s_Logger.LogExceptionAsync(exception, "Installer Unhandled Appdomain Exception", "Installer_Handled_Exception", IxneviaInstaller.AssemblyVersion(), string.Empty);
                     SentryReporter.Instance.Capture(exception);
                 }
                 else
@@ -588,7 +588,7 @@ namespace GarleTro
             try
             {
                 s_Logger.LogInfo("Overwolf Installer - Unhandled exception caught " + threadExceptionEventArgs.Exception?.ToString());
-                s_Logger.LogExceptionAsync(threadExceptionEventArgs.Exception, "Installer Unhandled Exception", "Installer_Handled_Exception", OverwolfInstaller.AssemblyVersion(), string.Empty);
+                s_Logger.LogExceptionAsync(threadExceptionEventArgs.Exception, "Installer Unhandled Exception", "Installer_Handled_Exception", IxneviaInstaller.AssemblyVersion(), string.Empty);
             }
             catch
             {
@@ -619,9 +619,9 @@ namespace GarleTro
             try
             {
                 customValues["assemblyName"] = Process.GetCurrentProcess().ProcessName;
-                customValues["partnerId"] = string.IsNullOrEmpty(OverwolfInstaller.PartnerID.ToString()) ? "0" : OverwolfInstaller.PartnerID.ToString();
-                customValues["channel"] = string.IsNullOrEmpty(OverwolfInstaller.Channel) ? "Regular" : OverwolfInstaller.Channel;
-                customValues["extensionId"] = string.IsNullOrEmpty(OverwolfInstaller.PartnerExtensionId) ? "None" : OverwolfInstaller.PartnerExtensionId;
+                customValues["partnerId"] = string.IsNullOrEmpty(IxneviaInstaller.PartnerID.ToString()) ? "0" : IxneviaInstaller.PartnerID.ToString();
+                customValues["channel"] = string.IsNullOrEmpty(IxneviaInstaller.Channel) ? "Regular" : IxneviaInstaller.Channel;
+                customValues["extensionId"] = string.IsNullOrEmpty(IxneviaInstaller.PartnerExtensionId) ? "None" : IxneviaInstaller.PartnerExtensionId;
             }
             catch
             {

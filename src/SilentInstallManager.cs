@@ -65,7 +65,7 @@ namespace GarleTro
 
             if (e.InstallerState == eInstallerState.SetupReadyForInstall)
             {
-                _ixneviaInstallerObj.StartInstallingState(runSilently:true);
+                _ixneviaInstallerObj.StartInstallingState(skipClientRunningTest: true);
             }
 
             if (e.InstallerState == eInstallerState.SetupInstalled)

@@ -68,7 +68,7 @@ namespace GarleTro.StateMachine
 
             _started = true;
 
-            if (InstallerSingletonMutex.InstallerAlreadyRunning(createMutex: true, bringExisting: false))
+            if (InstallerSingletonMutex.InstallerAlreadyRunning(silent: true))
             {
                 _logger.LogError("another installer instance is already running - aborting the silent install");
                 Stop();
@@ -172,7 +172,7 @@ namespace GarleTro.StateMachine
         {
             try
             {
-                _installer.LaunchIxneviaAndCloseInstallerAsync(isSuccessful: true);
+                _installer.LaunchIxneviaAndCloseInstallerAsync(silent: true);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,5 @@
 using IxneVia.Client.CommonUtils.Logging;
-using GarleTro.Diagnostics;
+using GarleTro;
 using GarleTro.Enums;
 
 namespace GarleTro.StateMachine

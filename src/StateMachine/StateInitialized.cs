@@ -50,7 +50,7 @@ namespace GarleTro.StateMachine
             _service.ExitReason = ExitReason.CancelledAfterStartingDownload;
             serviceObj.FinishType = eInstallerFinishTypes.CancelAfterStartDownload;
 
-            serviceObj.StartInstallationProcess();
+            serviceObj.StartInstallationProcess(null);
             return true;
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using IxneVia.Client.CommonUtils.Logging;
-using GarleTro.Diagnostics;
+using GarleTro;
 using GarleTro.Enums;
 
 namespace GarleTro.StateMachine

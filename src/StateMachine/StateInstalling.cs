@@ -1,6 +1,6 @@
 using System;
 using IxneVia.Client.CommonUtils.Logging;
-using GarleTro.Diagnostics;
+using GarleTro;
 using GarleTro.Enums;
 
 namespace GarleTro.StateMachine

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
+using Utils = IxneVia.Client.CommonUtils.Utils;
 using GarleTro.NormeTra;
 using GarleTro.Tagging;
 using GarleTro.WebApp.API.Delegates;

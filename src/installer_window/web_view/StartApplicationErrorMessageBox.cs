@@ -15,12 +15,12 @@ namespace GarleTro.installer_window.web_view
         private string _directInstallUrl;
         private IxneviaInstallerAnalytics _analytics;
 
-        public static void Show(IWin32Window parent, Options options, string title = null, string description = null, string directInstallUrl = null, string directInstallText = null, IxneviaInstallerAnalytics analytics = null)
+        public static void Show(IWin32Window parentWindow, Options options, string caption = null, string message = null, string installerDownloadLink = null, string optionalLinkButtonText = null, IxneviaInstallerAnalytics ixneviaInstallerAnalytics = null)
         {
-            using (var f = new StartApplicationErrorMessageBox(title, description, options, "", directInstallUrl, directInstallText, analytics))
+            using (var f = new StartApplicationErrorMessageBox(caption, message, options, "", installerDownloadLink, optionalLinkButtonText, ixneviaInstallerAnalytics))
             {
-                if (parent != null)
-                    f.ShowDialog(parent);
+                if (parentWindow != null)
+                    f.ShowDialog(parentWindow);
                 else f.ShowDialog();
             }
         }

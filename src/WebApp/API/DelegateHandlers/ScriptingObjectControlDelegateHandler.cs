@@ -377,12 +377,12 @@ namespace GarleTro.WebApp.API.DelegateHandlers
                     {
                         _window.Invoke(new MethodInvoker(() =>
                         {
-                            Utils.BringBackgroundProcessWindowToFront(System.Diagnostics.Process.GetCurrentProcess().ProcessName);
+                            _window.Activate();
                         }));
                     }
                     else
                     {
-                        Utils.BringBackgroundProcessWindowToFront(System.Diagnostics.Process.GetCurrentProcess().ProcessName);
+                        _window.Activate();
                     }
                 }
                 catch { }

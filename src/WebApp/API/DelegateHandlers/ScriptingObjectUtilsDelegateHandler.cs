@@ -35,7 +35,7 @@ namespace GarleTro.WebApp.API.DelegateHandlers
 
         public bool InstallerAlreadyRunning()
         {
-            return InstallerSingletonMutex.InstallerAlreadyRunning();
+            return InstallerSingletonMutex.InstallerAlreadyRunning(silent: false);
         }
 
         public string OpenSelectFolderPicker(string description)

@@ -9,7 +9,7 @@ using GarleTro.Helpers;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
-using GarleTro.Installer;
+using GarleTro.Installers;
 using GarleTro.installer_window;
 using GarleTro.WebApp.API.Delegates;
 

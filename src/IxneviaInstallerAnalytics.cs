@@ -1,13 +1,14 @@
-using OverWolf.Client.API;
-using OverWolf.Client.CommonUtils.GAuditing;
-using OverWolf.Client.CommonUtils.OverwolfAPI.DTOs;
-using OverWolf.Client.CommonUtils.OverwolfAPI.Enums;
-using OverWolf.Client.CommonUtils.Utils;
+using IxneVia.Client.API;
+using IxneVia.Client.CommonUtils.GAuditing;
+using IxneVia.Client.CommonUtils.IxneviaAPI.DTOs;
+using IxneVia.Client.CommonUtils.IxneviaAPI.Enums;
+using IxneVia.Client.CommonUtils.Utils;
 using System.Collections.Generic;
+using GarleTro.Enums;
 
 namespace GarleTro
 {
-    public class OverwolfInstallerAnalytics
+    public class IxneviaInstallerAnalytics
     {
         private const string kInstallerExitCategory = "Installer Exit";
         private const string kInstallerExitCode = "Installer Exit Code";
@@ -43,7 +44,7 @@ namespace GarleTro
             }
         }
         
-        public OverwolfInstallerAnalytics(GoogleAnalyticsHelper analyticsRouter)
+        public IxneviaInstallerAnalytics(GoogleAnalyticsHelper analyticsRouter)
         {
             this._analyticsRouter = analyticsRouter;
             this.CommonParams = new AnalyticsCommonParams();
@@ -58,7 +59,7 @@ namespace GarleTro
                 kLaunchButtonClicked,
                 true);
 
-            _analyticsRouter.OverwolfAPIAuditingFunnelEvent(kLaunchButtonClicked);
+            _analyticsRouter.IxneviaAPIAuditingFunnelEvent(kLaunchButtonClicked);
         }
         public void InstallerLaunched(bool silent, string dotNetVersion, Dictionary<string, string> extra = null)
         {
@@ -73,7 +74,7 @@ namespace GarleTro
                 dotNetVersion,
                 true);
 
-            _analyticsRouter.OverwolfAPIAuditingFunnelEvent(kInstallerLaunched, extra);
+            _analyticsRouter.IxneviaAPIAuditingFunnelEvent(kInstallerLaunched, extra);
         }
 
         public void WebBrowserInit(string version)
@@ -83,24 +84,24 @@ namespace GarleTro
                 {"ver", version}
             };
 
-            _analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_Installer_webview2_Event, extras);
+            _analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_Installer_webview2_Event, extras);
         }
 
         public void SettingsClicked()
         {
-            _analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerSettingsClickedEvent);
+            _analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerSettingsClickedEvent);
         }
 
         public void LanguageChanged(string langCode)
         {
-            _analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerLanguageChangedEvent,
+            _analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerLanguageChangedEvent,
                 new Dictionary<string, string>() { { "lang", langCode } });
         }
 
         public void OSInsiderUnsupported()
         {
             // NOTICE - unique event (we want to track it for each extension)
-            _analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eInstallerOSInsiderUnsupportedEvent,
+            _analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eInstallerOSInsiderUnsupportedEvent,
                 new Dictionary<string, string>() { { "ext", this._commonParams.SelectedApp } });
         }
 
@@ -119,13 +120,13 @@ namespace GarleTro
                 };
             }
 
-            _analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallSummeryWindowNextEvent,
+            _analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallSummeryWindowNextEvent,
                 info);
         }
 
         public void ErrorHelpClicked(string helpType)
         {
-            _analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalyticsHelpClicked,
+            _analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalyticsHelpClicked,
                 new Dictionary<string, string>() {{"click", helpType}});
         }
 
@@ -141,7 +142,7 @@ namespace GarleTro
         {
             if (string.IsNullOrEmpty(windowName))
             {
-                this._analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerExitClicked);
+                this._analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerExitClicked);
             }
             else if (!string.IsNullOrEmpty(windowName) && 
                      !_uniqueExitClickedWindowNames.ContainsKey(windowName))
@@ -149,7 +150,7 @@ namespace GarleTro
                 _uniqueExitClickedWindowNames.Add(windowName, true);
                 Dictionary<string, string> extraInfo = new Dictionary<string, string>() { { "window", windowName } };
                 AddCommonParams(extraInfo);
-                this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerExitClicked,
+                this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerExitClicked,
                     extraInfo);
             }
         }
@@ -160,7 +161,7 @@ namespace GarleTro
             {
                 Dictionary<string, string> extraInfo = new Dictionary<string, string>() { { "window", windowName } };
                 AddCommonParams(extraInfo);
-                this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eInstallerExitConfirmation,
+                this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eInstallerExitConfirmation,
                     extraInfo);
             }
         }
@@ -170,56 +171,56 @@ namespace GarleTro
             this._analyticsRouter.GAnalyticsAuditingEvent(eEventCategories.NONE,
                 kInstalledSuccessfully, true);
 
-            _analyticsRouter.OverwolfAPIAuditingFunnelEvent(kInstalledSuccessfully);
+            _analyticsRouter.IxneviaAPIAuditingFunnelEvent(kInstalledSuccessfully);
 
             if (_analyticsRouter.Offline)
             {
                 return;
             }
 
-            OverwolfAPI.Tracking.InsertStats((eOverwolfTracking)eCounterDefinitions.COUNTER_ID_OW_INSTALLED_SUCCESSFULLY);
+            IxneviaAPI.Tracking.InsertStats((eIxneviaTracking)eCounterDefinitions.COUNTER_ID_OW_INSTALLED_SUCCESSFULLY);
         }
 
         public void FailedToOpenThankyouPage(string taggedBrowserName)
         {
-            OverwolfAPI.Tracking.InsertStats((eOverwolfTracking)eCounterDefinitions.COUNTER_ID_OW_INSTALLER_UNABLE_TO_OPEN_THANKYOU_PAGE, taggedBrowserName);
+            IxneviaAPI.Tracking.InsertStats((eIxneviaTracking)eCounterDefinitions.COUNTER_ID_OW_INSTALLER_UNABLE_TO_OPEN_THANKYOU_PAGE, taggedBrowserName);
         }
 
         public void OpenThankyouPage(Dictionary<string, string> extraInfo = null)
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eInstallerThankyouPageLoadedEvent,
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eInstallerThankyouPageLoadedEvent,
                 extraInfo);
         }
 
         public void InstallClicked(Dictionary<string, string> extraInfo = null)
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalyticsInstallerInstallClicked,
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalyticsInstallerInstallClicked,
                 extraInfo);
         }
 
         public void ManageCmpClicked()
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.ManageCmpClick_InstallSummeryWindowEvent, null);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.ManageCmpClick_InstallSummeryWindowEvent, null);
         }
 
         public void ManageCmpViewed()
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.ManageCmpViewed_InstallSummeryWindowEvent, null);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.ManageCmpViewed_InstallSummeryWindowEvent, null);
         }
 
         public void CmpDefaultChanged()
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.CmpDefult_InstallSummeryWindowEvent, null);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.CmpDefult_InstallSummeryWindowEvent, null);
         }
 
         public void CmpAcceptInstallClick(Dictionary<string, string> parameters)
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.CmpAcceptInstallClick_PurposeManagement, parameters);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.CmpAcceptInstallClick_PurposeManagement, parameters);
         }
 
         public void CmpPurposesManagement(Dictionary<string, string> parameters)
         {
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.CmpPurposesManagement_PurposeManagement, parameters);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.CmpPurposesManagement_PurposeManagement, parameters);
         }
 
         public void ErrorMessageLinkClick(string linkName, string linkAddress)
@@ -230,7 +231,7 @@ namespace GarleTro
                 {"link_address", linkAddress??""}
             };
             AddCommonParams(extraInfo);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.ErrorMessageLinkClick_InstallerErrorEvent, extraInfo);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.ErrorMessageLinkClick_InstallerErrorEvent, extraInfo);
         }
 
         public void ErrorMessage(GarleTro.Enums.eInstallerErrorCode errorCode, string curState = null, Dictionary<string, string> ext = null)
@@ -241,21 +242,21 @@ namespace GarleTro
             };
             AddCommonParams(extraInfo);
             
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eInstallerErrorEvent, (double)errorCode, extraInfo);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eInstallerErrorEvent, (double)errorCode, extraInfo);
         }
         
         public void InstallerFinished(eInstallerFinishTypes FinishType, Dictionary<string, string> FinishTypeInfo)
         {
-            this._analyticsRouter.OverwolfAPIAuditFinishInstaller(FinishType, FinishTypeInfo);
+            this._analyticsRouter.IxneviaAPIAuditFinishInstaller(FinishType, FinishTypeInfo);
 
             if (FinishType == eInstallerFinishTypes.CancelBeforDownload)
             {
-                this._analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_Installer_CancelBeforStartDownload);
+                this._analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_Installer_CancelBeforStartDownload);
             }
 
             if (FinishType == eInstallerFinishTypes.CancelAfterStartDownload)
             {
-                this._analyticsRouter.OverwolfAPIUniqueAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_Installer_CancelAfterStartDownload);
+                this._analyticsRouter.IxneviaAPIUniqueAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_Installer_CancelAfterStartDownload);
             }
         }
 
@@ -304,7 +305,7 @@ namespace GarleTro
                 return;
             }
 
-            OverwolfAPI.Tracking.InsertStats((eOverwolfTracking)eCounterDefinitions.COUNTER_ID_GET_BUNDLED_APPS_DATA_FAILD);
+            IxneviaAPI.Tracking.InsertStats((eIxneviaTracking)eCounterDefinitions.COUNTER_ID_GET_BUNDLED_APPS_DATA_FAILD);
             Dictionary<string, string> extraInfo = null;
             if (!string.IsNullOrEmpty(uid))
             {
@@ -313,7 +314,7 @@ namespace GarleTro
                     {"uid", StringUtils.GetNonNull(uid)}
                 };
             }
-            _analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerGAFailedToDownloadBundledApps, extraInfo);
+            _analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerGAFailedToDownloadBundledApps, extraInfo);
         }
 
         public void GameListDownloadFailed()
@@ -323,9 +324,9 @@ namespace GarleTro
                 return;
             }
 
-            OverwolfAPI.Tracking.InsertStats((eOverwolfTracking)eCounterDefinitions.COUNTER_ID_GET_GAMELIST_DATA_FAILD);
+            IxneviaAPI.Tracking.InsertStats((eIxneviaTracking)eCounterDefinitions.COUNTER_ID_GET_GAMELIST_DATA_FAILD);
             _analyticsRouter.GAnalyticsAuditingEvent(eEventCategories.OVERWOLF_INSTALLER_ANALYTICS_EXIT,
-                eOverwolfAnalytics.eOverwolfAnalytics_InstallerGAFailedToDownloadGameList.ToString(), true);
+                eIxneviaAnalytics.eIxneviaAnalytics_InstallerGAFailedToDownloadGameList.ToString(), true);
         }
 
         public void SendSetupDownloadBandwidth(string setupUrl, int totalBytes)
@@ -363,7 +364,7 @@ namespace GarleTro
             extra.Add("content", urlParams.Content.GetNonNull());
             extra.Add("referrer", urlParams.Referrer.GetNonNull());
             AddCommonParams(extra);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eInstallerURLParams, extra);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eInstallerURLParams, extra);
         }
 
         public void ContentRecommendation(int option, string action, string extensionId, string expName = null, string variant = null, Dictionary<string, string> extraParma = null)
@@ -379,7 +380,7 @@ namespace GarleTro
                 extraParma.Add("experiment_name", expName);
                 extraParma.Add("variant", variant);
             }
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerContentRecommendationClicked, option, extraParma);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerContentRecommendationClicked, option, extraParma);
         }
 
         public void ContentRecommendationImpression(string CRIextensionId, string installedExtensionId, int gameId, string expName = null, string variant = null, Dictionary<string, string> extraParma = null)
@@ -398,7 +399,7 @@ namespace GarleTro
                 extraParma.Add("variant", variant);
             }
             AddCommonParams(extraParma);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerContentRecommendation, extraParma);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerContentRecommendation, extraParma);
         }
 
         public void ContentRecommendationAlreadyInstalled(string CRIextensionId, string installedExtensionId)
@@ -409,22 +410,22 @@ namespace GarleTro
                 {"rec_app", CRIextensionId.GetNonNull()}
             };
             AddCommonParams(extraParma);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.OverwolfAnalytics_ContentRecommendationAlreadyInstalled, extraParma);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.IxneviaAnalytics_ContentRecommendationAlreadyInstalled, extraParma);
         }
 
-        public void SendCRIAnalytic(eOverwolfAnalytics analytics, string recommendedAppId = "", Dictionary<string, string> extra = null)
+        public void SendCRIAnalytic(eIxneviaAnalytics analytics, string recommendedAppId = "", Dictionary<string, string> extra = null)
         {
             extra = extra ?? new Dictionary<string, string>();
             extra.Add("rec_app", recommendedAppId.GetNonNull());
             AddCommonParams(extra);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(analytics, extra);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(analytics, extra);
         }
 
         public void SlowDownladDetected()
         {
             Dictionary<string, string> extraInfo = new Dictionary<string, string>();
             AddCommonParams(extraInfo);
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_SlowDownladDetected, extraInfo);
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_SlowDownladDetected, extraInfo);
         }
 
         public void DotNetMissing(bool silent)
@@ -434,8 +435,8 @@ namespace GarleTro
                 return;
             }
 
-            var eventType = silent ? eOverwolfAnalytics.eOverwolfAnalytics_DotNetMissingSilent : eOverwolfAnalytics.eOverwolfAnalytics_DotNetMissing;
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eventType,
+            var eventType = silent ? eIxneviaAnalytics.eIxneviaAnalytics_DotNetMissingSilent : eIxneviaAnalytics.eIxneviaAnalytics_DotNetMissing;
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eventType,
             new Dictionary<string, string>()
             {
                 { "DotNetVersion", kRequiredDotNetVersion }
@@ -449,7 +450,7 @@ namespace GarleTro
                 return;
             }
 
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerNet45UserDeclined,
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerNet45UserDeclined,
             new Dictionary<string, string>()
             {
                 { "DotNetVersion", kRequiredDotNetVersion }
@@ -464,7 +465,7 @@ namespace GarleTro
                 return;
             }
 
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_DotNetInstallFailed,
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_DotNetInstallFailed,
             new Dictionary<string, string>()
             {
                 { "Reason", reason },
@@ -480,7 +481,7 @@ namespace GarleTro
             }
             
             string strRestartNeeded = restartNeeded ? "true" : "false";
-            this._analyticsRouter.OverwolfAPIAuditingEvent(eOverwolfAnalytics.eOverwolfAnalytics_InstallerNet45InstalledSuccessfully,
+            this._analyticsRouter.IxneviaAPIAuditingEvent(eIxneviaAnalytics.eIxneviaAnalytics_InstallerNet45InstalledSuccessfully,
                 new Dictionary<string, string>()
                 {
                     {"RestartNeeded", strRestartNeeded},
