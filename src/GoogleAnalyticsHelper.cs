@@ -46,6 +46,7 @@ namespace GarleTro
                i_GoogleAnalyticsID, i_TenDigitsSemiUniqueOW_Name);
 
             DefaultExtraData["OSBuild"] = OSInfoHelper.GetOsVerByKernelDllStr();
+            TryExtractingCurrentVersion();
         }
 
         public void AddInstallerDefaults(Options options)

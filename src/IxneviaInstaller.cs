@@ -179,6 +179,18 @@ namespace GarleTro
             return Path.Combine(programFiles, "Ixnevia");
         }
 
+        // The app's InstallLocation, else local application data\Programs\<app id> (where an ow-electron setup installs for the user).
+        private static string GetElectronInstallLocation(string i_AppId)
+        {
+            string installLocation = CommonUpdaterMethods.GetElectronInstallDirectory(i_AppId);
+            if (!string.IsNullOrEmpty(installLocation))
+            {
+                return installLocation;
+            }
+
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", i_AppId ?? string.Empty);
+        }
+
         private static int GetDotNetRelease()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(kDotNetRegistrySubKey, false))
@@ -246,23 +258,32 @@ namespace GarleTro
 
         public Options Options { get; private set; }
 
+        // For an ow-electron app: where it is installed, else where its setup installs it.
         public string DefaultInstallLocation
         {
-            get { return GetInstallLocation(); }
+            get { return Options.IsZenleNex ? GetElectronInstallLocation(Options.TaggedData.ExtensionId) : GetInstallLocation(); }
         }
 
         public string SetupVersion { get; private set; }
 
         public string SetupUrl { get; private set; }
 
-        // Where the setup to run is kept: the downloaded ow-electron setup, or IxneviaSetup.exe once extracted.
+        // Where the setup to run is kept: the downloaded ow-electron setup (under its URL's file name, which
+        // --sanitize-setup-path unescapes and reduces to letters, digits, '.', '-' and '_'), or IxneviaSetup.exe once extracted.
         public string SetupSavedLocation
         {
             get
             {
                 if (Options.IsZenleNex)
                 {
-                    return Path.Combine(Path.GetTempPath(), "ow-electron", Path.GetFileName(new Uri(SetupUrl).AbsolutePath));
+                    string fileName = Path.GetFileName(new Uri(SetupUrl).AbsolutePath);
+                    if (Options.ElectronSanitizeSetupPath)
+                    {
+                        fileName = new string(Uri.UnescapeDataString(fileName)
+                            .Select(c => (c < 128 && char.IsLetterOrDigit(c)) || c == '.' || c == '-' ? c : '_').ToArray());
+                    }
+
+                    return Path.Combine(Path.GetTempPath(), "ow-electron", fileName);
                 }
 
                 return Path.Combine(IxneviaAppDataPath, "Setup", SetupVersion, CommonUpdaterMethods.k_SetupFileName);
@@ -670,6 +691,8 @@ namespace GarleTro
                 if (Options.IsZenleNex)
                 {
                     WriteElectronConfiguration();
+                    // the setup installs where the app's InstallLocation points: the folder chosen for it
+                    CommonUpdaterMethods.InitIxneviaElectronRegistryKey(Options.TaggedData.ExtensionId, targetDir);
                 }
 
                 OnSetupFinished(InstallIxneviaSetup(targetDir, SetupSavedLocation, IsSilentInstall));
@@ -767,7 +790,8 @@ namespace GarleTro
         }
 
         // The Ixnevia setup is NSIS: silent, into the target folder (/D= comes last, unquoted).
-        // An ow-electron setup gets the switches its command line asked for.
+        // An ow-electron setup (electron-builder's NSIS) gets the switches its command line asked for: /S (--silent-setup),
+        // /allusers (--install-for-all), /currentuser (--run-setup-as-user) and the --extra-setup-args.
         private string SetupArguments(string i_TargetDir)
         {
             if (!Options.IsZenleNex)
@@ -784,6 +808,11 @@ namespace GarleTro
             if (Options.InstallForAll)
             {
                 args.Add("/allusers");
+            }
+
+            if (Options.RunSetupAsUser)
+            {
+                args.Add("/currentuser");
             }
 
             if (!string.IsNullOrEmpty(Options.ElectronAdditionalArgs))
@@ -821,7 +850,13 @@ namespace GarleTro
             }
 
             SetFailure(InstallErrorCode(i_Result), ExitReason.InstallationFailed, eInstallerFinishTypes.InstallFailed);
-            InstallerState = eInstallerState.ErrorState;
+
+            // with a window, the state machine's installing state (the result callback) has reported the
+            // failure and gone back to idle: a second error state would be reported as an unexpected state
+            if (m_RunsWithoutWindow)
+            {
+                InstallerState = eInstallerState.ErrorState;
+            }
         }
 
         private static eInstallerErrorCode InstallErrorCode(eIxneviaInstallationResult i_Result)
@@ -1044,7 +1079,7 @@ namespace GarleTro
             return true;
         }
 
-        // Runs the recommended app's installer, telling it where the recommendation came from.
+        // Runs the recommended app's installer, telling it where the recommendation came from and which process started it.
         public void InstallElectronCRI()
         {
             if (!m_InstallElectronCri || string.IsNullOrEmpty(Options.CriInstallerFile))
@@ -1053,7 +1088,8 @@ namespace GarleTro
                 return;
             }
 
-            string args = "--" + InstallerSwitches.kCRIOrigin + " " + Options.TaggedData.ExtensionId;
+            string args = "--" + InstallerSwitches.kCRIOrigin + " " + Options.TaggedData.ExtensionId +
+                " --" + InstallerSwitches.kCallerPid + " " + Process.GetCurrentProcess().Id;
             if (Options.InstallCriSilent)
             {
                 args += " --silent";

@@ -29,7 +29,7 @@
  *      sent by Tracking.InsertStats.
  *
  * Counters and tracking calls go out in order from one background queue; AddCounterSync(..., flushQueue: true)
- * first waits for that queue to empty.
+ * first waits for that queue to empty, and so does the process's exit.
  */
 using System;
 using System.Collections.Generic;
@@ -63,6 +63,12 @@ namespace IxneVia.Client.API
 
         // Base URL of the latest instance, used by the static Tracking and by the loggers' reports.
         private static string s_CurrentBaseUrl = kDefaultApiUrl;
+
+        static IxneviaAPI()
+        {
+            // A process that ends (Environment.Exit too) sends what is still queued first.
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => FlushQueue();
+        }
 
         /// <param name="apiUrlOverride">The base URL to use instead of the default one (null or empty: the default).</param>
         public IxneviaAPI(string apiUrlOverride = null)

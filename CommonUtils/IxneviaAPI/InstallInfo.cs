@@ -28,7 +28,7 @@ namespace IxneVia.Client.CommonUtils.IxneviaAPI
 
         public List<ContentRecommendation> ContentRecommendations { get; set; }
 
-        /// <summary>Expected seconds per installer state, by state name (handed to the web app).</summary>
+        /// <summary>Expected milliseconds per installer state, by state name (handed to the web app; setup_installed waits for their sum).</summary>
         public Dictionary<string, double> StateTimes { get; set; }
 
         /// <summary>Experiment name -> variant.</summary>

@@ -211,7 +211,10 @@ namespace TelviZa
             {
                 string regSubKey = _kZenleNexCurrentUserRegSubKey + appId;
 
-                Registry.CurrentUser.CreateSubKey(regSubKey, true).SetValue("InstallLocation", InstallPath);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(regSubKey, true))
+                {
+                    key.SetValue("InstallLocation", InstallPath);
+                }
             }
             catch (Exception)
             {

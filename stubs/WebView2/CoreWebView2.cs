@@ -67,8 +67,24 @@ namespace Microsoft.Web.WebView2.Core
                 _scripts.Add(javaScript);
             }
 
+            // Like WebView2, the page runs the script after ExecuteScriptAsync returns; the result comes on the UI thread.
+            var result = new TaskCompletionSource<string>();
+            if (_uiContext != null)
+            {
+                _uiContext.Post(_ => result.SetResult(RunScript(javaScript)), null);
+            }
+            else
+            {
+                result.SetResult(RunScript(javaScript));
+            }
+
+            return result.Task;
+        }
+
+        private string RunScript(string javaScript)
+        {
             Func<string, string> handler = ScriptHandler;
-            return Task.FromResult(handler != null ? handler(javaScript) : "null");
+            return handler != null ? handler(javaScript) : "null";
         }
 
         // Like WebView2, the navigation result comes after Navigate returns, on the UI thread.

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static GarleTro.Helpers.InstallerSkinConsts;
 
 using GarleTro.Helpers;
 using System.Net.NetworkInformation;
