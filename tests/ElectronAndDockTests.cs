@@ -103,7 +103,7 @@ namespace GarleTro.Tests
             using (Sandbox sandbox = new Sandbox())
             {
                 sandbox.StartServer();
-                string[] look = { "window.Visible", "script:GARLETRO_EVENT_ERROR", "sleep:1500", "window.Visible", "window.Close()" };
+                string[] look = { "window.Visible", "script:GARLETRO_EVENT_ERROR", "sleep:1500", "window.Visible", "control.Execute()", "wait:initialized", "window.Close()" };
 
                 // the default folder (no InstallLocation yet), silent setup, the app started, the installer ended
                 RunResult run = sandbox.Run(new[] { "-silent", "-apiurl", sandbox.ApiUrl, "--zenlenexUrl", sandbox.ApiUrl + "/files/sampleapp-setup.exe",
@@ -121,6 +121,7 @@ namespace GarleTro.Tests
                 RunResult failed = sandbox.Run(new[] { "-silent", "-apiurl", sandbox.ApiUrl, "--zenlenexUrl", sandbox.ApiUrl + "/files/missing-setup.exe", kAppTag }, look);
                 Assert.Equal(new[] { "False", "True" }, Results(failed, "window.Visible"));
                 Assert.Contains("GARLETRO_EVENT_ERROR(" + (int)eInstallerErrorCode.DownloadFailed + ")", Result(failed, "script:GARLETRO_EVENT_ERROR"));
+                Assert.Equal("initialized", Result(failed, "wait:initialized"));
             }
         }
 

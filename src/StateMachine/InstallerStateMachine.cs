@@ -118,6 +118,12 @@ namespace GarleTro.StateMachine
                 return;
             }
 
+            // The states go back to idle after a failure; an ow-electron install's idle is its own.
+            if (nextState is StateIdle)
+            {
+                nextState = CreateIdleState();
+            }
+
             _logger.LogInfo("installer state " + e.InstallerState + ": " + _currentState.Name + " -> " + nextState.Name);
             MoveTo(nextState);
         }
