@@ -110,7 +110,7 @@ namespace GarleTro
 
         public static string IxneviaAppDataPath
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixnevia"); }
+            get { return IxneviaTempFilename.IxneviaLocalAppData; }
         }
 
         public static string AssemblyVersion()
@@ -161,22 +161,10 @@ namespace GarleTro
         // The registry's InstallFolder, else Program Files\Ixnevia (Mono has no Program Files: local application data).
         private static string GetInstallLocation()
         {
-            using (RegistryKey key = CommonUpdaterMethods.GetOWLocalMachineKey(false))
-            {
-                string installFolder = key?.GetValue("InstallFolder")?.ToString();
-                if (!string.IsNullOrEmpty(installFolder))
-                {
-                    return installFolder;
-                }
-            }
-
-            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            if (string.IsNullOrEmpty(programFiles))
-            {
-                programFiles = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            }
-
-            return Path.Combine(programFiles, "Ixnevia");
+            string installDirectory = CommonUpdaterMethods.GetIxneviaInstallDirectory();
+            return Path.IsPathRooted(installDirectory)
+                ? installDirectory
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), installDirectory);
         }
 
         // The app's InstallLocation, else local application data\Programs\<app id> (where an ow-electron setup installs for the user).
@@ -276,7 +264,7 @@ namespace GarleTro
             {
                 if (Options.IsZenleNex)
                 {
-                    string fileName = Path.GetFileName(new Uri(SetupUrl).AbsolutePath);
+                    string fileName = FileNameOf(SetupUrl);
                     if (Options.ElectronSanitizeSetupPath)
                     {
                         fileName = new string(Uri.UnescapeDataString(fileName)
