@@ -100,10 +100,14 @@ namespace GarleTro
             Activate();
         }
 
+        // A window that starts hidden loads its page once hidden: the page never finds it visible.
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            _ = LoadWebAppAsync();
+            if (!StartHidden)
+            {
+                _ = LoadWebAppAsync();
+            }
         }
 
         protected override void OnShown(EventArgs e)
@@ -112,6 +116,7 @@ namespace GarleTro
             if (StartHidden)
             {
                 Hide();
+                _ = LoadWebAppAsync();
             }
         }
 
