@@ -76,6 +76,14 @@ namespace GarleTro
             // The main window is shown by the application's run; while it is being made there is
             // no main window yet. A window opened from the page shows itself.
             InstallerWindowWebView mainWindow = Delegate.GetMainWindow();
+            // --start-pos X,Y: the main window takes the place of the installer that started it.
+            string[] startPos = (_options.StartPosition ?? string.Empty).Split(',');
+            if (mainWindow == null && startPos.Length == 2 && int.TryParse(startPos[0], out int x) && int.TryParse(startPos[1], out int y))
+            {
+                StartPosition = FormStartPosition.Manual;
+                Location = new Point(x, y);
+            }
+
             if (mainWindow != null && mainWindow != this)
             {
                 if (window.IsModal)
@@ -126,6 +134,7 @@ namespace GarleTro
             {
                 CoreWebView2Environment environment = await WebView2RuntimeHelper.GetSharedEnvironmentAsync();
                 await WebView.EnsureCoreWebView2Async(environment);
+                WebView.CoreWebView2.Settings.AreDevToolsEnabled = _options.EnableDevTools;
 
                 AddHostObjects();
 

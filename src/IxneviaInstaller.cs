@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -1083,7 +1084,20 @@ namespace GarleTro
                 args += " --silent";
             }
 
-            ProcessHelper.Start(new ProcessStartInfo(Options.CriInstallerFile, args), false)?.Dispose();
+            // The recommended app's installer opens where this window is, and takes its place.
+            Point? location = m_Delegate?.GetWindowScreenLocation();
+            if (location.HasValue)
+            {
+                args += " --" + InstallerSwitches.kStartPos + " " + location.Value.X + "," + location.Value.Y;
+            }
+
+            using (Process criInstaller = ProcessHelper.Start(new ProcessStartInfo(Options.CriInstallerFile, args), false))
+            {
+                if (criInstaller != null)
+                {
+                    m_Delegate?.HideWindow();
+                }
+            }
         }
 
         public void OnContentRecommendationImpression()

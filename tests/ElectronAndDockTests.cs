@@ -61,7 +61,7 @@ namespace GarleTro.Tests
                 string[] criRuns = InstallJobsTests.WaitForFile(Path.Combine(sandbox.Root, "Cri", "commandline.log"))
                     .Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                 Assert.Single(criRuns);
-                Assert.Matches("^--cri-origin sampleapp --caller-pid [0-9]+ --silent$", criRuns[0]);
+                Assert.Matches("^--cri-origin sampleapp --caller-pid [0-9]+ --silent --start-pos -?[0-9]+,-?[0-9]+$", criRuns[0]);
 
                 // --auto-close: finishing starts the app (its ShortcutName in its InstallLocation) and ends the installer
                 Assert.Equal("True", Result(run, "control.FinishInstall()"));

@@ -34,8 +34,9 @@ namespace GarleTro.Tests
                 Assert.Contains("Tried to open missing window nosuch", run.Log);
                 string[] forms = Results(run, "forms");
                 Assert.DoesNotContain("modal=True", forms[0]);
+                Assert.EndsWith(" devtools=False", forms[0]);
                 Assert.Contains("InstallerWindowWebView \"\" modal=True file://", forms[1]);
-                Assert.EndsWith("/app/cmp.html?lang=de&from=index", forms[1]);
+                Assert.Contains("/app/cmp.html?lang=de&from=index devtools=False", forms[1]);
                 Assert.Equal("True", Results(run, "1:window.Visible").Single());
                 Assert.Contains("DONE window.OpenWindowWithParameters(cmp|lang=de&from=index) => ", run.Output);
 
@@ -82,9 +83,10 @@ namespace GarleTro.Tests
                     "\"experiments\":{\"exp1\":\"B\"},\"contentRecommendations\":[{\"extension_id\":\"recapp1\",\"name\":\"Rec One\"}]}");
                 sandbox.StartServer();
                 sandbox.Variables["LANG"] = "zh_TW.UTF-8";
-                RunResult run = sandbox.Run(new[] { "-apiurl", sandbox.ApiUrl, "--troubleshoot-url", "https://help.example/t", "--discord-url", "https://chat.example/d" }, new[]
+                RunResult run = sandbox.Run(new[] { "-apiurl", sandbox.ApiUrl, "--troubleshoot-url", "https://help.example/t", "--discord-url", "https://chat.example/d",
+                    "--disable-ow-shortcut-ui", "--enable-devtools" }, new[]
                 {
-                    "information.Language", "information.InstallationTargetDirectory", "information.AlreadyInstalled",
+                    "forms", "information.Language", "information.InstallationTargetDirectory", "information.AlreadyInstalled",
                     "information.PartnerId", "information.UIElementOptions", "information.GetLinksUrls()",
                     "information.GetUrlForNotificationLink(troubleshoot_url)", "information.GetUrlForNotificationLink(discord_url)",
                     "information.IsZenleNex", "information.IsCriOrigin", "information.StateTimes",
@@ -98,6 +100,8 @@ namespace GarleTro.Tests
                 Assert.Equal("0", Result(run, "information.PartnerId"));
                 Assert.Contains("\"isChangeLocationAvailable\":true", Result(run, "information.UIElementOptions"));
                 Assert.Contains("\"isAppMenuShortcutAvailable\":false", Result(run, "information.UIElementOptions"));
+                Assert.Contains("{\"isInstallAppInDesktopAvailable\":true,\"isIxneviaIconInDesktopAvailable\":false,", Result(run, "information.UIElementOptions"));
+                Assert.EndsWith(" devtools=True", Result(run, "forms"));
                 Assert.Equal("{\"eula\":\"https://legal.example/terms\",\"privacy\":\"https://legal.example/privacy\"}", Result(run, "information.GetLinksUrls()"));
                 Assert.Equal("https://help.example/t", Result(run, "information.GetUrlForNotificationLink(troubleshoot_url)"));
                 Assert.Equal("https://chat.example/d", Result(run, "information.GetUrlForNotificationLink(discord_url)"));
@@ -223,18 +227,20 @@ namespace GarleTro.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(criInstaller));
                 File.Copy(Path.Combine(Sandbox.OutputDir, "Ixnevia.exe"), criInstaller);
                 RunResult electron = sandbox.Run(new[] { "--zenlenexUrl", sandbox.ApiUrl + "/files/MyAppSetup.exe", "-apiurl", sandbox.ApiUrl,
-                    "tag:extensionid=myapp&appname=My%20App", "--auto-close", "--cri-origin", "hostapp", "--cri-installer-file", criInstaller }, new[]
+                    "tag:extensionid=myapp&appname=My%20App", "--auto-close", "--cri-origin", "hostapp", "--cri-installer-file", criInstaller, "--start-pos", "120,80" }, new[]
                 {
                     "control.DownloadHostBlocked()", "control.FinishInstall()",
                     "control.SetInstallCriExtension(hostapp|false)", "control.InstallElectronCRI()", "sleep:1500",
                     "control.SetInstallCriExtension(hostapp|true)", "control.SetInstallCriExtension(hostapp|true)", "control.InstallElectronCRI()",
-                    "sleep:1500", "window.Close()"
+                    "sleep:1500", "window.Visible", "window.Close()"
                 });
 
                 Assert.Equal(new[] { "True", "False" }, new[] { Result(electron, "control.DownloadHostBlocked()"), Result(electron, "control.FinishInstall()") });
                 Assert.Equal(new[] { "True", "True", "False" }, Results(electron, "control.SetInstallCriExtension("));
                 string criCommandLine = InstallJobsTests.WaitForFile(Path.Combine(sandbox.Root, "Cri", "commandline.log"));
-                Assert.Matches("^--cri-origin myapp --caller-pid [0-9]+\\s*$", criCommandLine);
+                // --start-pos: this window opened there, and the recommendation's installer takes its place
+                Assert.Matches("^--cri-origin myapp --caller-pid [0-9]+ --start-pos 120,80\\s*$", criCommandLine);
+                Assert.Equal("False", Result(electron, "window.Visible"));
             }
         }
 

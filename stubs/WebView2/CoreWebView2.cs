@@ -25,6 +25,8 @@ namespace Microsoft.Web.WebView2.Core
         // The last page navigated to.
         public string Source { get; private set; } = "about:blank";
 
+        public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
+
         // The page's part: given a script, returns its JSON result.
         public Func<string, string> ScriptHandler { get; set; }
 

@@ -22,7 +22,7 @@ namespace GarleTro.Tests.Support
     //   async:STEP              starts STEP without waiting for it (a call that opens a modal window or box);
     //                           prints "DONE STEP => result" when it returns
     //   N:STEP                  does STEP in the Nth open window (0 is the main one), once it is open
-    //   forms                   lists the open windows: type, title, modal, and the page or the controls' texts
+    //   forms                   lists the open windows: type, title, modal, and the page (and its dev tools setting) or the controls' texts
     //   folder:PATH             answers the folder picker with PATH and OK, once it is open
     //   click:TEXT              clicks the window's link or button that shows TEXT (e.g. 0:click:OK in an error box)
     //   mutex:NAME              holds the named mutex, as another installer running would (Mono's are per process)
@@ -256,7 +256,8 @@ namespace GarleTro.Tests.Support
             WebView2 view = form.Controls.OfType<WebView2>().FirstOrDefault();
             string content = view != null ? view.CoreWebView2?.Source
                 : string.Join(" | ", form.Controls.Cast<Control>().Where(c => c.Visible && c.Text != "").Select(c => c.Text));
-            return form.GetType().Name + " \"" + form.Text + "\" modal=" + form.Modal + " " + content;
+            return form.GetType().Name + " \"" + form.Text + "\" modal=" + form.Modal + " " + content
+                + (view != null ? " devtools=" + view.CoreWebView2?.Settings.AreDevToolsEnabled : string.Empty);
         }
 
         // Mono's folder picker is a form holding the dialog's tree view: choose the path on its dialog, press OK.

@@ -83,7 +83,7 @@ namespace GarleTro.WebApp.API
 		public object		UIElementOptions				=>	Utils.JsonUtils.Serialize(new
 		{
 			isInstallAppInDesktopAvailable = _options.IsZenleNex ? !_options.DisableAppShortcut : true,
-			isIxneviaIconInDesktopAvailable = !_options.DisableAppShortcut,
+			isIxneviaIconInDesktopAvailable = !_options.DisableIxneviaShortcut,
 			isChangeLocationAvailable = !_options.DisableChangeLocation,
 			isOptedOutInstallAppInDesktop = !_options.AppShortcutOptIn,
 			isAppMenuShortcutAvailable = _options.IsZenleNex && _options.EnableAppMenuShortcutUi,
