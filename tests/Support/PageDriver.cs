@@ -56,8 +56,8 @@ namespace GarleTro.Tests.Support
 
             Form window = null;
             WebView2 webView = null;
-            // the page's host objects, or a native window (an error box) that opened instead of the page
-            while ((webView?.CoreWebView2 == null || webView.CoreWebView2.HostObjects.Count == 0) && (window == null || webView != null))
+            // the page loaded (a page calls the host objects only then), or a native window (an error box) that opened instead
+            while (!Loaded(webView) && (window == null || webView != null))
             {
                 if (!program.IsAlive)
                 {
@@ -122,9 +122,9 @@ namespace GarleTro.Tests.Support
                 int index = int.Parse(step.Substring(0, colon));
                 Form other = null;
                 WebView2 otherView = null;
-                // the window, and its page's host objects when it shows a page
+                // the window, and its page loaded when it shows one
                 for (DateTime end = DateTime.Now.AddSeconds(20); (other == null
-                    || (otherView != null && (otherView.CoreWebView2 == null || otherView.CoreWebView2.HostObjects.Count == 0))) && DateTime.Now < end; Thread.Sleep(100))
+                    || (otherView != null && !Loaded(otherView))) && DateTime.Now < end; Thread.Sleep(100))
                 {
                     other = (Form)window.Invoke((Func<Form>)(() => index < Application.OpenForms.Count ? Application.OpenForms[index] : null));
                     otherView = other?.Controls.OfType<WebView2>().FirstOrDefault();
@@ -240,6 +240,9 @@ namespace GarleTro.Tests.Support
             bool plain = value == null || value is string || value.GetType().IsPrimitive;
             return plain ? Convert.ToString(value) ?? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(value);
         }
+
+        // Navigated: the page is there (a call made while the window is still being shown can hang Mono's Hide).
+        private static bool Loaded(WebView2 view) => view?.CoreWebView2 != null && view.CoreWebView2.Source != "about:blank";
 
         private static string OneLine(string result) => result.Replace("\r", "").Replace("\n", "\\n");
 
