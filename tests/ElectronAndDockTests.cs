@@ -37,13 +37,7 @@ namespace GarleTro.Tests
                 Assert.Contains("CALL wait:installed_successfully => installed_successfully", run.Output);
                 string[] states = { "initialized", "downloading_setup", "setup_ready_for_install", "installing", "setup_installed",
                     "post_installation", "installed_successfully" };
-                int last = -1;
-                foreach (string state in states)
-                {
-                    int at = run.Output.IndexOf("SCRIPT GARLETRO_EVENT_STATE_CHANGED(\"" + state + "\"");
-                    Assert.True(at > last, state + " not reached in order\n" + run);
-                    last = at;
-                }
+                InstallJobsTests.AssertStatesInOrder(run, states);
 
                 // the setup came from the given URL, with the app's configuration written before it ran
                 Assert.Contains("GET /files/sampleapp-setup.exe", sandbox.ApiLog);

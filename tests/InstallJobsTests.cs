@@ -31,13 +31,7 @@ namespace GarleTro.Tests
                 Assert.Contains("CALL wait:installed_successfully => installed_successfully", run.Output);
                 string[] states = { "initializing", "initialized", "downloading_setup", "downloading_gameslist", "downloading_bundled_apps",
                     "setup_ready_for_install", "installing", "setup_installed", "post_installation", "installed_successfully" };
-                int last = -1;
-                foreach (string state in states)
-                {
-                    int at = run.Output.IndexOf("SCRIPT GARLETRO_EVENT_STATE_CHANGED(\"" + state + "\"");
-                    Assert.True(at > last, state + " not reached in order\n" + run);
-                    last = at;
-                }
+                AssertStatesInOrder(run, states);
 
                 Assert.Contains("SCRIPT GARLETRO_EVENT_CLIENT_DOWNLOAD_PROGRESS_CHANGED", run.Output);
                 Assert.Equal(0, run.ExitCode);
@@ -103,6 +97,18 @@ namespace GarleTro.Tests
                 Assert.Equal(0, run.ExitCode);
                 Assert.Contains("-frominstaller", WaitForFile(Path.Combine(target, "commandline.log")));
                 Assert.True(Directory.GetFiles(Path.Combine(sandbox.Home, "Desktop"), "*.url").Any());
+            }
+        }
+
+        // The page was told of each state, in this order.
+        internal static void AssertStatesInOrder(RunResult run, string[] states)
+        {
+            int last = -1;
+            foreach (string state in states)
+            {
+                int at = run.Output.IndexOf("SCRIPT GARLETRO_EVENT_STATE_CHANGED(\"" + state + "\"");
+                Assert.True(at > last, state + " not reached in order\n" + run);
+                last = at;
             }
         }
 
