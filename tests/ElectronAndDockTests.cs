@@ -63,6 +63,24 @@ namespace GarleTro.Tests
                 InstallJobsTests.WaitForFile(Path.Combine(target, "commandline.log"));
                 Assert.True(File.Exists(Path.Combine(target, "commandline.log")), run.ToString());
             }
+
+            // each app's install directory is its own (this process's registry, keys of their own)
+            string[] apps = { "test-" + System.Guid.NewGuid().ToString("N"), "test-" + System.Guid.NewGuid().ToString("N") };
+            try
+            {
+                foreach (string app in apps)
+                {
+                    TelviZa.CommonUpdaterMethods.InitIxneviaElectronRegistryKey(app, "/apps/" + app);
+                    Assert.Equal("/apps/" + app, TelviZa.CommonUpdaterMethods.GetElectronInstallDirectory(app));
+                }
+            }
+            finally
+            {
+                foreach (string app in apps)
+                {
+                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\IxneviaElectron\" + app, false);
+                }
+            }
         }
 
         [Fact]

@@ -24,6 +24,7 @@ namespace TelviZa
         // Install directories
         private static string m_ixneviaInstallDirectory = null;
         private static string m_electronInstallDirectory = null;
+        private static string m_electronAppId = null;
 
         // Registry Keys
         private const string _kOWLocalMachineRegSubKey = @"Software\Ixnevia\";
@@ -37,13 +38,15 @@ namespace TelviZa
                 var programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 var ixneviaInstallDirectory = Path.Combine(programFilesPath, "Ixnevia");
 
-                var regOW = GetOWLocalMachineKey(false);
-                if (regOW != null)
+                using (var regOW = GetOWLocalMachineKey(false))
                 {
-                    object value = regOW.GetValue("InstallFolder");
-                    if (value != null)
+                    if (regOW != null)
                     {
-                        ixneviaInstallDirectory = value.ToString();
+                        object value = regOW.GetValue("InstallFolder");
+                        if (value != null)
+                        {
+                            ixneviaInstallDirectory = value.ToString();
+                        }
                     }
                 }
 
@@ -55,19 +58,21 @@ namespace TelviZa
 
         public static string GetElectronInstallDirectory(string appid)
         {
-            if (string.IsNullOrEmpty(m_electronInstallDirectory))
+            if (string.IsNullOrEmpty(m_electronInstallDirectory) || m_electronAppId != appid)
             {
                 string ixneviaElectronInstallDirectory = string.Empty;
 
                 try
                 {
-                    var regOW = GetElectronCurrentUserKey(appid, false);
-                    if (regOW != null)
+                    using (var regOW = GetElectronCurrentUserKey(appid, false))
                     {
-                        object value = regOW.GetValue("InstallLocation");
-                        if (value != null)
+                        if (regOW != null)
                         {
-                            ixneviaElectronInstallDirectory = value.ToString();
+                            object value = regOW.GetValue("InstallLocation");
+                            if (value != null)
+                            {
+                                ixneviaElectronInstallDirectory = value.ToString();
+                            }
                         }
                     }
                 }
@@ -76,6 +81,7 @@ namespace TelviZa
                 }
 
                 m_electronInstallDirectory =  ixneviaElectronInstallDirectory;
+                m_electronAppId = appid;
             }
 
             return m_electronInstallDirectory;
@@ -84,10 +90,12 @@ namespace TelviZa
         public static string GetElectronShortcutName(string appid)
         {
             string shortcutName = string.Empty;
-            var regOW = GetElectronCurrentUserKey(appid, false);
-            if (regOW != null)
+            using (var regOW = GetElectronCurrentUserKey(appid, false))
             {
-                shortcutName = regOW.GetValue("ShortcutName")?.ToString() ?? string.Empty;
+                if (regOW != null)
+                {
+                    shortcutName = regOW.GetValue("ShortcutName")?.ToString() ?? string.Empty;
+                }
             }
 
             return shortcutName;
@@ -231,7 +239,10 @@ namespace TelviZa
             {
                 string regSubKey = _kZenleNexCurrentUserRegSubKey + key;
 
-                Registry.CurrentUser.CreateSubKey(regSubKey, true).SetValue(keyName, value);
+                using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(regSubKey, true))
+                {
+                    regKey.SetValue(keyName, value);
+                }
                 return true;
             }
             catch (Exception)

@@ -63,7 +63,7 @@ namespace GarleTro.WareDetection
                 }
                 catch
                 {
-                    return false;
+                    continue;
                 }
             }
 
@@ -86,7 +86,7 @@ namespace GarleTro.WareDetection
                 {
                     var fileInfo = new FileInfo(gameExecutablePath);
                     game.InstallPath = fileInfo.FullName;
-                    game.DateModified = DateHelper.ConvertToUnixTimestamp(fileInfo.LastAccessTimeUtc);
+                    game.DateModified = DateHelper.ConvertToUnixTimestamp(fileInfo.LastWriteTimeUtc);
                 }
                 catch { }
 

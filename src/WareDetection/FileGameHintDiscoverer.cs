@@ -38,7 +38,7 @@ namespace GarleTro.WareDetection
                     List<DirectoryInfo> subFolders = new List<DirectoryInfo>(parentDir.GetDirectories("*", SearchOption.TopDirectoryOnly));
                     if (subFolders.TrueForAll(dir => Directory.Exists(dir.FullName)))
                     {
-                        var newestFolder = subFolders.Find(dir => subFolders.TrueForAll(curDir => dir.LastAccessTimeUtc >= curDir.LastAccessTimeUtc));
+                        var newestFolder = subFolders.Find(dir => subFolders.TrueForAll(curDir => dir.LastWriteTimeUtc >= curDir.LastWriteTimeUtc));
                         if (newestFolder != null)
                             game.DateModified = DateHelper.ConvertToUnixTimestamp(newestFolder.LastWriteTimeUtc);
                         return true;

@@ -175,7 +175,7 @@ namespace GarleTro.WareDetection
             }
             catch (Exception e)
             {
-                Console.WriteLine("Failed to process game detection hint!", e, new { Hint = hint });
+                Console.WriteLine("Failed to process game detection hint! {0} {1}", e, new { Hint = hint });
             }
             return false;
         }
@@ -194,7 +194,7 @@ namespace GarleTro.WareDetection
             }
             catch (Exception e)
             {
-                Console.WriteLine("Failed to process last play hint!", e, new { Hint = hint });
+                Console.WriteLine("Failed to process last play hint! {0} {1}", e, new { Hint = hint });
             }
             return DateTime.MinValue;
         }

@@ -137,21 +137,22 @@ namespace GarleTro.WareDetection
                         return _steamGamesFolders;
                     }
 
-                    _steamGamesFolders = new List<string>();
+                    // filled aside and published whole: readers outside the lock never see a list being filled
+                    var steamGamesFolders = new List<string>();
 
                     var steamInstallDir = GetSteamInstallPath();
                     if (string.IsNullOrEmpty(steamInstallDir) || !Directory.Exists(steamInstallDir))
                     {
-                        return _steamGamesFolders;
+                        return _steamGamesFolders = steamGamesFolders;
                     }
 
-                    _steamGamesFolders.Add(SanitizePath(steamInstallDir));
+                    steamGamesFolders.Add(SanitizePath(steamInstallDir));
 
                     var libraryFoldersFile = Path.Combine(steamInstallDir, "steamapps" + Path.DirectorySeparatorChar + "libraryfolders.vdf");
 
                     if (!File.Exists(libraryFoldersFile))
                     {
-                        return _steamGamesFolders;
+                        return _steamGamesFolders = steamGamesFolders;
                     }
 
                     foreach (var curLine in File.ReadAllLines(libraryFoldersFile))
@@ -162,14 +163,16 @@ namespace GarleTro.WareDetection
                         {
                             var sanitized = SanitizePath(curToken);
 
-                            if (!Directory.Exists(sanitized) || _steamGamesFolders.Contains(sanitized))
+                            if (!Directory.Exists(sanitized) || steamGamesFolders.Contains(sanitized))
                             {
                                 continue;
                             }
 
-                            _steamGamesFolders.Add(sanitized);
+                            steamGamesFolders.Add(sanitized);
                         }
                     }
+
+                    _steamGamesFolders = steamGamesFolders;
                 }
                 catch (Exception e)
                 {

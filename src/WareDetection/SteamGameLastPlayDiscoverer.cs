@@ -18,7 +18,7 @@ namespace GarleTro.WareDetection
 
                     foreach (var curUserDataDir in userDataDirs)
                     {
-                        if (!string.IsNullOrEmpty(steamId) && curUserDataDir != steamId)
+                        if (!string.IsNullOrEmpty(steamId) && Path.GetFileName(curUserDataDir) != steamId)
                         {
                             continue;
                         }
