@@ -195,8 +195,12 @@ namespace GarleTro
 
                 options.FourLetterLangs = k4LetterLangWhiteList;
             }
-            catch
+            catch (Exception e)
             {
+                // logged once the log file is known; the installer goes on with what was parsed
+                LogHelper.GetLogger().LogErrorEx("Failed to parse the command line", e);
+                options = options ?? new Options();
+                options.TaggedData = options.TaggedData ?? new TaggingData();
             }
         }
 
@@ -424,6 +428,7 @@ namespace GarleTro
                     Console.WriteLine("Error running Overwolf installer in silent mode: MSIPath does not lead to valid MSI file\n");
                     Console.Out.Flush();
                     SendKeys.SendWait("{ENTER}");
+                    return eInstallerErrorCode.GeneralInstallationError;
                 }
                 if (!File.Exists(options.GamelistPath))
                 {
@@ -431,6 +436,7 @@ namespace GarleTro
                     Console.WriteLine("Error running Overwolf installer in silent mode: GamelistPath does not lead to valid Gamelist file\n");
                     Console.Out.Flush();
                     SendKeys.SendWait("{ENTER}");
+                    return eInstallerErrorCode.GeneralInstallationError;
                 }
             }
             catch (Exception ex)
@@ -671,24 +677,25 @@ namespace GarleTro
 
         private static void SendDebugTrace(string i_Json)
         {
-            WebRequest request = WebRequest.Create(k_LogTraceUrl);
-            request.Timeout = 60000;
-            request.Method = "POST";
-            var byteArray = Encoding.UTF8.GetBytes(i_Json);
-            request.ContentType = "application/json";
-            request.ContentLength = byteArray.Length;
-            
-            using (Stream dataStream = request.GetRequestStream())
-            {
-                dataStream.Write(byteArray, 0, byteArray.Length);
-                dataStream.Flush();
-                dataStream.Close();
-            }
-
             dtoTraceLogResponse result = null;
             var success = false;
             for (int retry = 0; retry < 5; retry++)
             {
+                // a used request can't be sent again: each attempt sends a new one
+                WebRequest request = WebRequest.Create(k_LogTraceUrl);
+                request.Timeout = 60000;
+                request.Method = "POST";
+                var byteArray = Encoding.UTF8.GetBytes(i_Json);
+                request.ContentType = "application/json";
+                request.ContentLength = byteArray.Length;
+
+                using (Stream dataStream = request.GetRequestStream())
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                    dataStream.Flush();
+                    dataStream.Close();
+                }
+
                 try
                 {
                     using (WebResponse response = request.GetResponse())
@@ -780,38 +787,40 @@ namespace GarleTro
                     }
                 }
 
-                var httpResponse = httpRequest.GetResponse() as HttpWebResponse;
-                if (httpResponse.StatusCode == HttpStatusCode.OK)
+                using (var httpResponse = httpRequest.GetResponse() as HttpWebResponse)
                 {
-                    // Collect the logs
-
-                    var collectRequest = WebRequest.Create(string.Format(k_LogTraceFilesUrl, result.LogId));
-                    collectRequest.Method = "GET";
-                    using (var response = collectRequest.GetResponse())
+                    if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
-                        // get the response status
-                        var httpResponse2 = (HttpWebResponse) response;
-                        var statusCode = httpResponse2.StatusCode;
-                        s_Logger.LogVerbose("Received http status {0}", statusCode);
+                        // Collect the logs
 
-                        switch (statusCode)
+                        var collectRequest = WebRequest.Create(string.Format(k_LogTraceFilesUrl, result.LogId));
+                        collectRequest.Method = "GET";
+                        using (var response = collectRequest.GetResponse())
                         {
-                            case HttpStatusCode.OK:
-                            case HttpStatusCode.NoContent:
-                                using (var reader = new StreamReader(response.GetResponseStream()))
-                                {
-                                    var resultInJson = reader.ReadToEnd();
-                                    s_Logger.LogVerbose("Received result json: {0}", resultInJson);
-                                    return;
-                                }
-                            default:
+                            // get the response status
+                            var httpResponse2 = (HttpWebResponse) response;
+                            var statusCode = httpResponse2.StatusCode;
+                            s_Logger.LogVerbose("Received http status {0}", statusCode);
 
-                                throw new Exception("Received Status Code: " + statusCode.ToString());
+                            switch (statusCode)
+                            {
+                                case HttpStatusCode.OK:
+                                case HttpStatusCode.NoContent:
+                                    using (var reader = new StreamReader(response.GetResponseStream()))
+                                    {
+                                        var resultInJson = reader.ReadToEnd();
+                                        s_Logger.LogVerbose("Received result json: {0}", resultInJson);
+                                        return;
+                                    }
+                                default:
+
+                                    throw new Exception("Received Status Code: " + statusCode.ToString());
+                            }
                         }
                     }
-                }
 
-                s_Logger.LogError("Error sending log files to " + result.SendUrl + "Status: " + httpResponse.StatusCode);
+                    s_Logger.LogError("Error sending log files to " + result.SendUrl + "Status: " + httpResponse.StatusCode);
+                }
             }
         }
     }

@@ -51,7 +51,7 @@ namespace GarleTro
             }
 
             // Verifing that Main window was retreived from the WebApp resources
-            AppManifestWindow mainWindowData = _windowsDictionary["index"];
+            _windowsDictionary.TryGetValue("index", out AppManifestWindow mainWindowData);
             if (mainWindowData == null)
             {
                 _logger.LogError("Can't find |index| page");

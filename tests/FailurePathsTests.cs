@@ -52,6 +52,13 @@ namespace GarleTro.Tests
                 string silentEvent = ErrorEvent(sandbox, eInstallerErrorCode.InstallUnableToLoadWebView, 1);
                 Assert.Contains("\"reason\":\"navigation-failed\"", silentEvent);
                 Assert.Contains("\"silentInstall\":\"true\"", silentEvent);
+
+                // A manifest without the main window (index) is told apart in the log.
+                Directory.CreateDirectory(Path.Combine(noApp, "app"));
+                File.WriteAllText(Path.Combine(noApp, "app", "manifest.json"), "{\"windows\":{\"cmp\":{\"file\":\"cmp.html\"}}}");
+                RunResult noIndex = sandbox.Run(new[] { "-silent", "--zenlenexUrl", sandbox.ApiUrl + "/files/IxneviaSetup.exe", "-htmlapppath", noApp, "tag:extensionid=abcdefgh" });
+                Assert.True(noIndex.ExitCode == ((int)eInstallerErrorCode.InstallUnableToLoadWebView & 0xFF), noIndex.ToString());
+                Assert.Contains("Can't find |index| page", Sandbox.ReadOrEmpty(Path.Combine(sandbox.Root, "tmp", "ow-electron", "InstallerTrace.log")));
             }
         }
 

@@ -89,7 +89,7 @@ namespace GarleTro.Tests
                     "forms", "information.Language", "information.InstallationTargetDirectory", "information.AlreadyInstalled",
                     "information.PartnerId", "information.UIElementOptions", "information.GetLinksUrls()",
                     "information.GetUrlForNotificationLink(troubleshoot_url)", "information.GetUrlForNotificationLink(discord_url)",
-                    "information.IsZenleNex", "information.IsCriOrigin", "information.StateTimes",
+                    "information.IsZenleNex", "information.IsCriOrigin", "information.StateTimes", "information.IsOSVersionSupported",
                     "control.Execute()", "wait:initialized",
                     "information.StateTimes", "information.Experiements", "information.ContentRecommendations", "window.Close()"
                 });
@@ -106,6 +106,8 @@ namespace GarleTro.Tests
                 Assert.Equal("https://help.example/t", Result(run, "information.GetUrlForNotificationLink(troubleshoot_url)"));
                 Assert.Equal("https://chat.example/d", Result(run, "information.GetUrlForNotificationLink(discord_url)"));
                 Assert.Equal(new[] { "False", "False" }, new[] { Result(run, "information.IsZenleNex"), Result(run, "information.IsCriOrigin") });
+                // supported is Windows 10 or later, which this host is not
+                Assert.Equal("False", Result(run, "information.IsOSVersionSupported"));
                 Assert.Equal(new[] { "", "{\"downloading_setup\":1500.0}" }, Results(run, "information.StateTimes"));
                 Assert.Equal("{\"exp1\":\"B\"}", Result(run, "information.Experiements"));
                 Assert.Contains("\"ExtensionId\": \"recapp1\"", Result(run, "information.ContentRecommendations"));

@@ -65,6 +65,11 @@ namespace GarleTro.Tests
             {
                 string gameList = Path.Combine(sandbox.Files, "gamelist.xml");
                 string target = sandbox.LocalAppData;
+                // a game list that isn't there: nothing is installed
+                RunResult noGameList = sandbox.Run(new[] { "-silent", "-SetupPath", Path.Combine(sandbox.Files, "IxneviaSetup.7z"), "-GamelistPath", gameList + ".missing" });
+                Assert.Equal((int)eInstallerErrorCode.GeneralInstallationError & 0xFF, noGameList.ExitCode);
+                Assert.False(File.Exists(Path.Combine(target, "Ixnevia.exe")), noGameList.ToString());
+
                 RunResult run = sandbox.Run(new[] { "-silent", "-SetupPath", Path.Combine(sandbox.Files, "IxneviaSetup.7z"), "-GamelistPath", gameList });
 
                 Assert.True(run.ExitCode == 0, run.ToString());

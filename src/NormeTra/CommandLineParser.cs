@@ -184,6 +184,7 @@ namespace GarleTro.NormeTra
 
             #region UseCustomProgress
 
+            followingArgument = String.Empty;
             if (checkArgs(args,
                 "-useCustomProgress",
                 "\n use a custom progress html", ref followingArgument))
@@ -367,12 +368,10 @@ namespace GarleTro.NormeTra
                         r_FollowingArgument = i_Args[index + 1];
 
                     }
-                    else
-                    {
-                        AttachConsole(ATTACH_PARENT_PROCESS);
-                        Console.WriteLine(i_OutputMessage + "\n");
-                        Console.Out.Flush();
-                    }
+
+                    AttachConsole(ATTACH_PARENT_PROCESS);
+                    Console.WriteLine(string.Format(i_OutputMessage, r_FollowingArgument) + "\n");
+                    Console.Out.Flush();
 
                 }
 

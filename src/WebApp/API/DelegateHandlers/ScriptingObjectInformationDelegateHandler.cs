@@ -57,7 +57,7 @@ namespace GarleTro.WebApp.API.DelegateHandlers
 
         public bool IsOSVersionSupported()
         {
-            return !OSInfoHelper.IsWindows10OrGreater();
+            return OSInfoHelper.IsWindows10OrGreater();
         }
 
         public string GetStateTimes()
