@@ -81,7 +81,8 @@ namespace GarleTro
             BytesReceived = i_BytesReceived;
            
             long sizeSinceTimeChanged = i_BytesReceived - BytesReceivedSinceFirstTimeChange;
-            AverageDownloadRate = (int)(sizeSinceTimeChanged / 1024.0 / (DateTime.Now - DownloadFileStartingTime).TotalSeconds);
+            double secondsSinceTimeChanged = (DateTime.Now - DownloadFileStartingTime).TotalSeconds;
+            AverageDownloadRate = secondsSinceTimeChanged > 0 ? (int)(sizeSinceTimeChanged / 1024.0 / secondsSinceTimeChanged) : 0;
             ProgressPercentage = i_ProgressPercentage;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using IxneVia.Client.CommonUtils;
 using System.Net;
@@ -107,6 +108,8 @@ namespace GarleTro
             get;
             set;
         }
+        // one caller at a time checks and sets CheckingInternetConnectivityInProgress
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void CheckInternetConnectivityAsync()
         {
             if (!CheckingInternetConnectivityInProgress)
@@ -186,6 +189,10 @@ namespace GarleTro
             { 
                 return false; 
             }  
+            finally
+            {
+                ping.Dispose();
+            }
         }
     }
 }

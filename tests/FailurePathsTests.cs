@@ -115,6 +115,24 @@ namespace GarleTro.Tests
                 // The failing download: three tries, then the alternative host, then the error.
                 Assert.Equal(3, Count(sandbox.ApiLog, "GET /files/missing.7z\n"));
                 Assert.Contains("Downloading http://setup.example/files/missing.7z", sandbox.InstallerLog);
+
+                // A bundled app that can't be downloaded is its own failure: the download states left behind hear no more
+                // downloads (the large game list's progress is told once a step).
+                File.WriteAllText(Path.Combine(sandbox.Files, "big-gamelist.xml"), new string('x', 8 * 1024 * 1024));
+                File.WriteAllText(Path.Combine(sandbox.Files, "info.json"), "{\"gameListUrl\":\"" + sandbox.ApiUrl + "/files/big-gamelist.xml\"," +
+                    "\"bundledApps\":{\"gone\":{\"name\":\"gone\",\"version\":\"1.0\",\"url\":\"" + sandbox.ApiUrl + "/files/bundled/gone.exe\"}}}");
+                RunResult bundled = sandbox.Run(new[] { "-apiurl", sandbox.ApiUrl },
+                    install.Take(4).Concat(new[] { "wait:installed_successfully", "window.Close()" }).ToArray());
+                string[] progress = Lines(bundled.Output, "SCRIPT GARLETRO_EVENT_CLIENT_DOWNLOAD_PROGRESS_CHANGED");
+                Assert.True(progress.Length > 2 && !progress.Where((line, i) => i > 0 && line == progress[i - 1]).Any(), bundled.ToString());
+                Assert.Contains("COUNTER_ID_GET_BUNDLED_APPS_DATA_FAILD", sandbox.ApiLog);
+                Assert.DoesNotContain("COUNTER_ID_GET_GAMELIST_DATA_FAILD", sandbox.ApiLog);
+
+                // The setup can't be kept (a file stands where its folder goes): the installer ends with the fatal error.
+                Directory.Delete(Path.Combine(sandbox.LocalAppData, "Setup"), true);
+                File.WriteAllText(Path.Combine(sandbox.LocalAppData, "Setup"), string.Empty);
+                RunResult unkept = sandbox.Run(new[] { "-apiurl", sandbox.ApiUrl }, install.Take(4).Concat(new[] { "sleep:20000" }).ToArray());
+                Assert.True(unkept.ExitCode == ((int)eInstallerErrorCode.InstallationFatalError & 0xFF), unkept.ToString());
             }
         }
 

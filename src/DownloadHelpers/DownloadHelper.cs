@@ -22,6 +22,8 @@ namespace GarleTro.DownloadHelpers
         private string m_LastTarget;
         private int m_Attempts;
         private bool m_RestartAfterCancel;
+        // the connectivity timer's thread and the download's completion take turns on m_RestartAfterCancel and _downloadException
+        private readonly object m_TimerLock = new object();
 
         protected Uri m_LastUrl;
         protected bool m_HasDownloadError;
@@ -87,9 +89,17 @@ namespace GarleTro.DownloadHelpers
 
         private void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            if (m_RestartAfterCancel)
+            bool restart;
+            lock (m_TimerLock)
             {
+                restart = m_RestartAfterCancel && e.Cancelled;
                 m_RestartAfterCancel = false;
+            }
+
+            // a restart is an attempt too: a download that keeps stalling ends as a failed one
+            if (restart && m_Attempts < kMaxAttempts)
+            {
+                m_Attempts++;
                 LogInfo("Restarting the stalled download of {0}", m_LastUrl);
                 StartDownload(m_LastUrl, m_LastTarget);
                 return;
@@ -164,18 +174,27 @@ namespace GarleTro.DownloadHelpers
 
         private void OnConnectivityTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            LogInfo("No data received from {0} for {1} ms", m_LastUrl, m_ConnectivityTimer.Interval);
-
-            if (OwningInstaller.IsSilentInstall && RestartStalledDownloadWhenSilent)
+            lock (m_TimerLock)
             {
-                m_RestartAfterCancel = true;
-            }
-            else
-            {
-                _downloadException = new TimeoutException("No data received from " + m_LastUrl);
-            }
+                // fired as the download completed: nothing to cancel
+                if (WebClient == null || !WebClient.IsBusy)
+                {
+                    return;
+                }
 
-            WebClient?.CancelAsync();
+                LogInfo("No data received from {0} for {1} ms", m_LastUrl, m_ConnectivityTimer.Interval);
+
+                if (OwningInstaller.IsSilentInstall && RestartStalledDownloadWhenSilent)
+                {
+                    m_RestartAfterCancel = true;
+                }
+                else
+                {
+                    _downloadException = new TimeoutException("No data received from " + m_LastUrl);
+                }
+
+                WebClient.CancelAsync();
+            }
         }
 
         protected virtual void onFileDownloadProgressChanged(FileDownloadProgressEventArgs fileDownloadProgressEventArgs)

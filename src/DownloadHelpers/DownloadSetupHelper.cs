@@ -108,6 +108,9 @@ namespace GarleTro.DownloadHelpers
             _downloadAttempts = 0;
             _triedAlternative = false;
             _downloadException = null;
+            _slowDonwloadDetected = false;
+            _slowDlDetectedTimestamp = DateTime.MinValue;
+            _slowDonwloadStopped = false;
         }
 
         public override void BeginDownload(Uri i_URL, string i_Target)
@@ -127,7 +130,7 @@ namespace GarleTro.DownloadHelpers
                     if (File.Exists(i_Target) && !FilesHelper.SafeDeleteFile(i_Target, true))
                     {
                         var fileName = Path.GetFileNameWithoutExtension(i_Target);
-                        i_Target = i_Target.Replace(fileName, fileName + "2");
+                        i_Target = Path.Combine(Path.GetDirectoryName(i_Target), fileName + "2" + Path.GetExtension(i_Target));
                     }
 
                     string filepath = (OwningInstaller as IxneviaInstaller)?.SetupSavedLocation;
@@ -209,7 +212,9 @@ namespace GarleTro.DownloadHelpers
             {
                _logger.LogInfo("Slow Download Detected, Trying to download setup using alternative url");
                OwningInstaller.Analytics.SlowDownladDetected();
-               return false;
+               BeginDownload(GetAlternativeSetupUri(m_LastUrl), target);
+               _triedAlternative = true;
+               return true;
             }
 
             return false;
@@ -221,7 +226,8 @@ namespace GarleTro.DownloadHelpers
             {
                 PostProcessDownload();
             });
-            asyncAction.BeginInvoke(null,null);
+            // ended, so that an exception of the post processing is not lost
+            asyncAction.BeginInvoke(asyncAction.EndInvoke, null);
         }
 
         protected virtual void PostProcessDownload()

@@ -260,21 +260,8 @@ namespace GarleTro.StateMachine
             {
                 try
                 {
-                    var delay = new System.Windows.Forms.Timer { Interval = kRevealDelayMS };
-                    delay.Tick += (s, e) =>
-                    {
-                        try
-                        {
-                            delay.Stop();
-                            delay.Dispose();
-                        }
-                        catch
-                        {
-                        }
-
-                        RevealWindow();
-                    };
-                    delay.Start();
+                    // waited on the pool: a forms timer never ticks on a thread without a message loop (the watchdog's)
+                    System.Threading.Tasks.Task.Delay(kRevealDelayMS).ContinueWith(t => RunOnUIThread(RevealWindow));
                 }
                 catch (Exception ex)
                 {

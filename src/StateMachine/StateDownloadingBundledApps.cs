@@ -23,6 +23,7 @@ namespace GarleTro.StateMachine
                 return nextState;
             }
 
+            _service.Installer.FileDownloadProgressChanged -= OnFileDownloadProgressChanged;
             HandleUnknownState(newState);
             return new StateIdle(_service);
         }

@@ -23,6 +23,7 @@ namespace GarleTro.StateMachine
                 return nextState;
             }
 
+            _service.Installer.FileDownloadProgressChanged -= OnFileDownloadProgressChanged;
             if (newState == eInstallerState.DownloadingBundledApps)
             {
                 return new StateDownloadingBundledApps(_service);

@@ -78,10 +78,13 @@ namespace GarleTro.StateMachine
                 case eInstallerState.DownloadingSetup:
                     return null;
                 case eInstallerState.DownloadingGamesList:
+                    _service.Installer.FileDownloadProgressChanged -= OnFileDownloadProgressChanged;
                     return new StateDownloadingGamesList(_service);
                 case eInstallerState.DownloadingBundledApps:
+                    _service.Installer.FileDownloadProgressChanged -= OnFileDownloadProgressChanged;
                     return new StateDownloadingBundledApps(_service);
                 default:
+                    _service.Installer.FileDownloadProgressChanged -= OnFileDownloadProgressChanged;
                     HandleUnknownState(newState);
                     return new StateIdle(_service);
             }

@@ -135,6 +135,7 @@ namespace GarleTro.StateMachine
 
         private void CheckStatus(object dummy)
         {
+            _timeout?.Dispose();
             Execute();
         }
 
