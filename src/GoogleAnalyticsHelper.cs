@@ -8,7 +8,7 @@ using IxneVia.Client.CommonUtils.IxneviaAPI;
 using IxneVia.Client.CommonUtils.IxneviaAPI.Enums;
 using IxneVia.Client.CommonUtils.IxneviaAPI.DTOs;
 using IxneVia.Client.CommonUtils.Settings;
-using TelviZa;
+using UpdaterService;
 using GarleTro.NormeTra;
 using System.Net;
 using System;

@@ -25,7 +25,7 @@ using GarleTro.Enums;
 using GarleTro.Installers;
 using GarleTro.NormeTra;
 using GarleTro.Tagging;
-using TelviZa;
+using UpdaterService;
 
 namespace GarleTro
 {

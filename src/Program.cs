@@ -18,7 +18,7 @@ using GarleTro.Enums;
 using GarleTro.Helpers;
 using GarleTro.NormeTra;
 using GarleTro.Tagging;
-using TelviZa;
+using UpdaterService;
 using Options = GarleTro.NormeTra.Options;
 using HashAlgorithmHelper = IxneVia.Client.CommonUtils.SharedFramework.HashAlgorithmHelper;
 using GarleTro.ThankYouPage;

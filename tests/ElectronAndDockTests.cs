@@ -70,8 +70,8 @@ namespace GarleTro.Tests
             {
                 foreach (string app in apps)
                 {
-                    TelviZa.CommonUpdaterMethods.InitIxneviaElectronRegistryKey(app, "/apps/" + app);
-                    Assert.Equal("/apps/" + app, TelviZa.CommonUpdaterMethods.GetElectronInstallDirectory(app));
+                    UpdaterService.CommonUpdaterMethods.InitIxneviaElectronRegistryKey(app, "/apps/" + app);
+                    Assert.Equal("/apps/" + app, UpdaterService.CommonUpdaterMethods.GetElectronInstallDirectory(app));
                 }
             }
             finally

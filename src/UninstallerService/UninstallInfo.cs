@@ -4,7 +4,7 @@ using System.IO;
 using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using IxneviaUpdater;
-using TelviZa;
+using UpdaterService;
 
 namespace UninstallerService
 {

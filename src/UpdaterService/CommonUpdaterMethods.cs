@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using IxneVia.Client.CommonUtils;
 
-namespace TelviZa
+namespace UpdaterService
 {
     public static class CommonUpdaterMethods
     {
@@ -13,8 +13,8 @@ namespace TelviZa
         public const string k_IxneviaUserActivityState = "UserActivityState";
 
         // Service
-        public const string k_TelviZaName = @"IxneviaUpdaterService";
-        public const string k_TelviZaFileName = @"IxneviaUpdater.exe";
+        public const string k_UpdaterServiceName = @"IxneviaUpdaterService";
+        public const string k_UpdaterServiceFileName = @"IxneviaUpdater.exe";
 
         // Setup
         public const string k_IxneviaExeFileName = "Ixnevia.exe";
@@ -171,7 +171,7 @@ namespace TelviZa
 
         public static string GetUpdaterLocation()
         {
-            return Path.Combine(Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles(x86)"), "Common Files\\Ixnevia"), k_TelviZaFileName);
+            return Path.Combine(Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles(x86)"), "Common Files\\Ixnevia"), k_UpdaterServiceFileName);
         }
 
         public static RegistryKey GetOWLocalMachineKey(bool writable = false)
