@@ -9,7 +9,7 @@ using IxneVia.Client.CommonUtils.IxneviaAPI.Enums;
 using IxneVia.Client.CommonUtils.IxneviaAPI.DTOs;
 using IxneVia.Client.CommonUtils.Settings;
 using UpdaterService;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using System.Net;
 using System;
 using IxneVia.Client.CommonUtils;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using IxneVia.Client.API;
 using IxneVia.Client.CommonUtils.IxneviaAPI.DTOs;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using GarleTro.Enums;
 
 namespace GarleTro

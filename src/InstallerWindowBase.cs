@@ -11,7 +11,7 @@ namespace GarleTro
         {
             public bool AllowDraggingOutsideScreen { get;  set;}
         }
-        protected GarleTro.NormeTra.Options _options;
+        protected GarleTro.CommandLine.Options _options;
         protected readonly IIxneviaInstaller _ixneviaInstaller;
         private WindowSettings _windowSettings;
 
@@ -21,7 +21,7 @@ namespace GarleTro
         private InstallerWindowBase()
         {}
 
-        public InstallerWindowBase(GarleTro.NormeTra.Options options, IIxneviaInstaller ixneviaInstaller, WindowSettings windowSettings)
+        public InstallerWindowBase(GarleTro.CommandLine.Options options, IIxneviaInstaller ixneviaInstaller, WindowSettings windowSettings)
         {
             this._options = options;
             this._ixneviaInstaller = ixneviaInstaller;

@@ -12,7 +12,7 @@ using Logger = IxneVia.Client.CommonUtils.Logging.ILogger;
 using System.Reflection;
 using System.Threading.Tasks;
 using GarleTro.Installers;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 
 namespace GarleTro
 {
@@ -26,10 +26,10 @@ namespace GarleTro
         // box without it.
         private static readonly TimeSpan kSetupUrlFetchTimeout = TimeSpan.FromSeconds(5);
 
-        private NormeTra.Options _options;
+        private CommandLine.Options _options;
         public IIxneviaInstaller _ixneviaInstaller;
 
-        public InstallerWindowManager(NormeTra.Options options)
+        public InstallerWindowManager(CommandLine.Options options)
         {
             _options = options;
 

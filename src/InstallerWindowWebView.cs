@@ -32,7 +32,7 @@ namespace GarleTro
         // The window runs without being seen (silent install) until RevealFromSilentMode.
         public bool StartHidden { get; set; }
 
-        public InstallerWindowWebView(NormeTra.Options options, IIxneviaInstaller ixneviaInstaller, IInstallerWindowWebViewDelegate webViewDelegate)
+        public InstallerWindowWebView(CommandLine.Options options, IIxneviaInstaller ixneviaInstaller, IInstallerWindowWebViewDelegate webViewDelegate)
             : base(options, ixneviaInstaller, null)
         {
             Delegate = webViewDelegate;

@@ -23,7 +23,7 @@ using IxneVia.Client.CommonUtils.Settings;
 using GarleTro.DownloadHelpers;
 using GarleTro.Enums;
 using GarleTro.Installers;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using GarleTro.Tagging;
 using UpdaterService;
 

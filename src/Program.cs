@@ -16,10 +16,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GarleTro.Enums;
 using GarleTro.Helpers;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using GarleTro.Tagging;
 using UpdaterService;
-using Options = GarleTro.NormeTra.Options;
+using Options = GarleTro.CommandLine.Options;
 using HashAlgorithmHelper = IxneVia.Client.CommonUtils.SharedFramework.HashAlgorithmHelper;
 using GarleTro.ThankYouPage;
 

@@ -16,14 +16,14 @@ namespace GarleTro
         private InstallerWindowWebView _mainWindow;
         private IInstallerWindowWebViewDelegate _webViewDelegate = null;
         private readonly IIxneviaInstaller _ixneviaInstaller;
-        private readonly NormeTra.Options _options;
+        private readonly CommandLine.Options _options;
         private ScriptingObjectControlDelegateHandler _mainScriptingControl;
         private WebControlInputBlocker _webControlInputBlocker;
 
         private static ILogger _logger = LogHelper.GetLogger();
         public InstallerWindowWebView MainWindow { get { return _mainWindow; } }
 
-        public WebViewController(IInstallerWindowWebViewDelegate webViewDelegate, NormeTra.Options options, IIxneviaInstaller ixneviaInstaller)
+        public WebViewController(IInstallerWindowWebViewDelegate webViewDelegate, CommandLine.Options options, IIxneviaInstaller ixneviaInstaller)
         {
             _manifest = new AppManifest(options.HTMLAppPath);
             _webViewDelegate = webViewDelegate;
@@ -40,7 +40,7 @@ namespace GarleTro
 
         }
 
-        private bool InitializeWindows(NormeTra.Options options)
+        private bool InitializeWindows(CommandLine.Options options)
         {
             _windowsDictionary = _manifest.RetreiveWindows();
 
@@ -110,7 +110,7 @@ namespace GarleTro
             window.InitializeWindow(_windowsDictionary[windowName], scriptingObject, args);
         }
 
-        private ScriptingObjectMain CreateMainWindowScriptingObject(NormeTra.Options options, IIxneviaInstaller ixneviaInstaller)
+        private ScriptingObjectMain CreateMainWindowScriptingObject(CommandLine.Options options, IIxneviaInstaller ixneviaInstaller)
         {
             // Create all broadcast events / external calls / delegates - each class will be the intreface for javascript side 
             ScriptingObjectInformationDelegateHandler informationDelegateHandler = new ScriptingObjectInformationDelegateHandler(ixneviaInstaller);
@@ -132,7 +132,7 @@ namespace GarleTro
             return scriptingObjectMain;
         }
 
-        private object CreateScriptingObject(InstallerWindowWebView window, NormeTra.Options options, IIxneviaInstaller ixneviaInstaller)
+        private object CreateScriptingObject(InstallerWindowWebView window, CommandLine.Options options, IIxneviaInstaller ixneviaInstaller)
         {
             ScriptingObjectUtilsDelegateHandler utilsDelegateHandler = new ScriptingObjectUtilsDelegateHandler(options.HTMLAppPath, ixneviaInstaller);
             ScriptingObjectControlDelegateHandler controlDelegateHandler = new ScriptingObjectControlDelegateHandler(window, window.WebView, ixneviaInstaller, _mainScriptingControl);

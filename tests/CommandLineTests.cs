@@ -1,5 +1,5 @@
 using System.Reflection;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using Xunit;
 
 namespace GarleTro.Tests

@@ -184,7 +184,7 @@ namespace GarleTro.StateMachine
         // Sets the global parameters the initialized state needs to start the installation.
         private bool ApplyGlobalParameters()
         {
-            GarleTro.NormeTra.Options options = _installer.Options;
+            GarleTro.CommandLine.Options options = _installer.Options;
 
             string targetDirectory = _installer.DefaultInstallLocation;
             if (string.IsNullOrEmpty(targetDirectory))

@@ -9,7 +9,7 @@ namespace GarleTro.StateMachine
     public interface IInstallerStateMachineService
     {
         IIxneviaInstaller Installer { get; }
-        NormeTra.Options Options { get; }
+        CommandLine.Options Options { get; }
         GlobalParameters GlobalParameters { get; }
         ExitReason ExitReason { get; set; }
         Dictionary<string, DateTime> StatesStartTime { get; }

@@ -20,7 +20,7 @@ namespace GarleTro.StateMachine
         public ExitReason ExitReason { get; set; }
         public Dictionary<string, DateTime> StatesStartTime { get; private set; }
 
-        public NormeTra.Options Options
+        public CommandLine.Options Options
         {
             get { return Installer.Options; }
         }

@@ -52,7 +52,7 @@ namespace GarleTro.StateMachine
         {
             if (parameters == null)
             {
-                NormeTra.Options installerLaunchCommands = _service.Options;
+                CommandLine.Options installerLaunchCommands = _service.Options;
 
                 bool requiresDotNetInstallation = RequiresInstallation();
                 if (requiresDotNetInstallation == false)

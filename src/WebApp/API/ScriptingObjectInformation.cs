@@ -5,7 +5,7 @@ using System.Linq;
 using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using Utils = IxneVia.Client.CommonUtils.Utils;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using GarleTro.Tagging;
 using GarleTro.WebApp.API.Delegates;
 
@@ -117,7 +117,7 @@ namespace GarleTro.WebApp.API
 			}
 		}
 
-		private NormeTra.Options		_options;
+		private CommandLine.Options		_options;
 		private IScriptingObjectInformationDelegate _delegate;
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 
 namespace GarleTro.installer_window.web_view
 {

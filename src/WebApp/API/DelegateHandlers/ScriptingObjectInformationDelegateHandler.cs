@@ -3,7 +3,7 @@ using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using IxneVia.Client.CommonUtils.IxneviaAPI.DTOs;
 using GarleTro.Helpers;
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 using GarleTro.WebApp.API.Delegates;
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-using GarleTro.NormeTra;
+using GarleTro.CommandLine;
 
 namespace GarleTro.WebApp.API.Delegates
 {

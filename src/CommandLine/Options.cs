@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using GarleTro.Tagging;
 using CommandLine;
 
-namespace GarleTro.NormeTra
+namespace GarleTro.CommandLine
 {
     public class Options
     {

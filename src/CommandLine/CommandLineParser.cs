@@ -5,7 +5,7 @@ using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using CommandLine;
 
-namespace GarleTro.NormeTra
+namespace GarleTro.CommandLine
 {
     public class CommandLineParser
     {
