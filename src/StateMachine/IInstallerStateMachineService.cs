@@ -17,6 +17,6 @@ namespace GarleTro.StateMachine
         void NotifyCurrentState(string name);
         void NotifyError(eInstallerErrorCode errorCode, Dictionary<string, string> extra = null);
         void NotifyEvent(string eventName, params object[] args);
-        void SetCurrentInstallerState();
+        void SetErrorState();
     }
 }

@@ -95,7 +95,7 @@ namespace GarleTro.StateMachine
 
         // A state reports a failure: the installer goes to its error state, on which the
         // current state notifies the page and moves on.
-        public void SetCurrentInstallerState()
+        public void SetErrorState()
         {
             Installer.InstallerState = eInstallerState.ErrorState;
         }

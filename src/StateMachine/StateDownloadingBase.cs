@@ -40,9 +40,7 @@ namespace GarleTro.StateMachine
             switch (e.DownloadState)
             {
                 case eDownloadState.Downloading:
-                    var downloadProgress = e.FileDownloadProgress;
-
-                    UpdateDownloadProgress(downloadProgress);
+                    UpdateDownloadProgress(e.FileDownloadProgress);
 
                     break;
 
@@ -57,7 +55,7 @@ namespace GarleTro.StateMachine
                         _service.ExitReason = ExitReason.DownloadFailed;
                         _service.Installer.FinishType = eInstallerFinishTypes.DownloadFailed;
                         _lastKnownError = eInstallerErrorCode.DownloadFailed;
-                        _service.SetCurrentInstallerState();
+                        _service.SetErrorState();
                         break;
                     }
 
@@ -65,21 +63,21 @@ namespace GarleTro.StateMachine
                     _service.ExitReason = ExitReason.DownloadFailed;
                     _service.Installer.FinishType = eInstallerFinishTypes.DownloadFailed;
                     _lastKnownError = eInstallerErrorCode.SetupDownloadDiskSpaceError;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
 
                 case eDownloadState.ErrorExtracting:
                     _lastKnownError = eInstallerErrorCode.SetupExtractError;
                     _logger.LogError("Failed to extract setup file.");
                     _service.ExitReason = ExitReason.SetupExtractError;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
 
                 case eDownloadState.ErrorCheckSum:
                     _lastKnownError = eInstallerErrorCode.ChecksumError;
                     _logger.LogError("Downloaded Setup does not match the server Setup checksum.");
                     _service.ExitReason = ExitReason.ChecksumError;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
             }
         }

@@ -40,17 +40,16 @@ namespace GarleTro.StateMachine
         {
             if (!SetGlobalParameters())
             {
-                eInstallerErrorCode errorCode = eInstallerErrorCode.MissingGlobalParams;
-                _service.NotifyError(errorCode);
+                _service.NotifyError(eInstallerErrorCode.MissingGlobalParams);
                 return true;
             }
 
-            IIxneviaInstaller serviceObj = _service.Installer;
+            IIxneviaInstaller installer = _service.Installer;
 
             _service.ExitReason = ExitReason.CancelledAfterStartingDownload;
-            serviceObj.FinishType = eInstallerFinishTypes.CancelAfterStartDownload;
+            installer.FinishType = eInstallerFinishTypes.CancelAfterStartDownload;
 
-            serviceObj.StartInstallationProcess(null);
+            installer.StartInstallationProcess(null);
             return true;
         }
 

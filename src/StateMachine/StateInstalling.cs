@@ -68,13 +68,13 @@ namespace GarleTro.StateMachine
                     
                     _service.ExitReason = ExitReason.InstallationFailed;
                     _service.Installer.FinishType = eInstallerFinishTypes.InstallFailed;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
                 }
                 case eIxneviaInstallationResult.InstallationCancelledIxneviaIsRunning:
                 {
                     _logger.LogError("user didn't close Ixnevia process before installation - reset");
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;   
                 }
                 case eIxneviaInstallationResult.SetupMissing:
@@ -94,7 +94,7 @@ namespace GarleTro.StateMachine
 
                     _service.ExitReason = ExitReason.InstallationFailed;
                     _service.Installer.FinishType = eInstallerFinishTypes.InstallFailed;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
                 }
                 case eIxneviaInstallationResult.SetupExtractError:
@@ -104,7 +104,7 @@ namespace GarleTro.StateMachine
                     SentryReporter.Instance.Capture(new Exception("Ixnevia installation failed " + _lastKnownError.ToString()));
                     _service.ExitReason = ExitReason.SetupExtractError;
                     _service.Installer.FinishType = eInstallerFinishTypes.SetupExtractError;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
                 }
                 case eIxneviaInstallationResult.SetupCheckSumError:
@@ -113,7 +113,7 @@ namespace GarleTro.StateMachine
                     _lastKnownError = eInstallerErrorCode.GeneralInstallationError;
                     _service.ExitReason = ExitReason.ChecksumError;
                     _service.Installer.FinishType = eInstallerFinishTypes.ChecksumError;
-                    _service.SetCurrentInstallerState();
+                    _service.SetErrorState();
                     break;
                 }
             }

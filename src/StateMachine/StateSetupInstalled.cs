@@ -43,7 +43,7 @@ namespace GarleTro.StateMachine
             }
 
             double timeLeftToWait = timeOutMSToWait - timeFromStartState.TotalMilliseconds;
-            _timeout = new Timer(CheckStatus, null, (int)timeLeftToWait, -1);
+            _timeout = new Timer(CheckStatus, null, (int)timeLeftToWait, Timeout.Infinite);
 
             return true;
         }

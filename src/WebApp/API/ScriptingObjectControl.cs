@@ -37,7 +37,7 @@ namespace GarleTro.WebApp.API
 
 		public void AppDisplayFailed(string reason) => _delegate.AppDisplayFailed(reason);
 
-		public void			PrepareDirectDownload(bool prepareBundledApps) => _delegate.PrepareDirectDownload(prepareBundledApps);
+		public void			PrepareDirectDownload(bool useTaggedExtension) => _delegate.PrepareDirectDownload(useTaggedExtension);
 
 		public void InstallElectronCRI() => _delegate.InstallElectronCRI();
 

@@ -18,7 +18,7 @@ namespace GarleTro.WebApp.API
 
 		public bool			OpenDefaultBrowser(string url)				{ return _delegate.OpenDefaultBrowser(url); }
 		
-		public string		GetFileContent(string url)					{ return _delegate.GetFileContent(url); }
+		public string		GetFileContent(string path)					{ return _delegate.GetFileContent(path); }
 
 		IScriptingObjectUtilsDelegate 		_delegate;
 	}

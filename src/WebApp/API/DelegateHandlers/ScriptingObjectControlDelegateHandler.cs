@@ -443,7 +443,6 @@ namespace GarleTro.WebApp.API.DelegateHandlers
 
                 if (addrs.Any(System.Net.IPAddress.IsLoopback))
                 {
-                    string loopbackIpList = string.Join(", ", addrs.Select(ip => ip.ToString()).ToArray());
                     _logger.LogWarning($"Download host '{downloadHost}' is configured to localSHost");
                     return true;
                 }

@@ -156,7 +156,7 @@ namespace GarleTro.WebApp.API.DelegateHandlers
                 Formatting = Formatting.Indented
             };
 
-            string result = JsonConvert.SerializeObject(value ?? null, serializeSettings);
+            string result = JsonConvert.SerializeObject(value, serializeSettings);
             if (string.Compare(result, "null") == 0) return null;
             return result;
         }
