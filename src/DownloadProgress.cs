@@ -60,7 +60,7 @@ namespace GarleTro
         public void Dispose()
         {
             // Resources cleaning of the Event Handler that was added at the FirstProgressChanged function
-            SystemEvents.TimeChanged -= new EventHandler(SystemEvents_TimeChanged);
+            SystemEvents.TimeChanged -= SystemEvents_TimeChanged;
         }
 
         public void UpdateProgress(long i_BytesReceived, int i_ProgressPercentage, long i_TotalBytesToReceive)

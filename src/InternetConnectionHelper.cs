@@ -35,7 +35,7 @@ namespace GarleTro
         }
         public static void StopInternetAdapterConnectionTimer()
         {
-            m_InternetConnectionCheckingTimer.Change(-1, -1);
+            m_InternetConnectionCheckingTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public static event EventHandler<InternetConnectionChangedEventArgs> InternetConnectionChanged;

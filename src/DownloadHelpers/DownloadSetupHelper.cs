@@ -7,13 +7,14 @@ using IxneVia.Client.CommonUtils.Logging;
 using IxneVia.Client.CommonUtils.SharedFramework;
 using GarleTro.Enums;
 using Sentry;
+using UpdaterService;
 
 namespace GarleTro.DownloadHelpers
 {
     public class DownloadSetupHelper : DownloadHelper
     {
         private const string kPostDownloadThreadName = "Post Download Processing";
-        private const string kHardCodedErrorMessage = "The remote server returned an error: (416) Requested Range Not Satisfiable.";
+        private const string kRangeNotSatisfiableErrorMessage = "The remote server returned an error: (416) Requested Range Not Satisfiable.";
         private const string kHardCodedAltDownloadDomain = "setup.example";
         private const int kDownloadSetupTimeout = 600000;
         private const int kMinDownloadRate = 1000;
@@ -166,15 +167,15 @@ namespace GarleTro.DownloadHelpers
                 return;
             }
 
-            var alternativeUri = !_triedAlternative && GetAlternativeSetupUri(m_LastUrl) != null;
+            var hasAlternativeUri = !_triedAlternative && GetAlternativeSetupUri(m_LastUrl) != null;
 
-            if (alternativeUri) // if we don't have an alternative uri we don't really need to check this.
+            if (hasAlternativeUri) // if we don't have an alternative uri we don't really need to check this.
             {
                 if (DidCancelDuetoDownloadSpeed(e.UserState?.ToString()))
                     return;
             }
 
-            if ((e.Error == null && !e.Cancelled) || (e.Error != null && e.Error.Message == kHardCodedErrorMessage))
+            if ((e.Error == null && !e.Cancelled) || (e.Error != null && e.Error.Message == kRangeNotSatisfiableErrorMessage))
             {
                 m_ConnectivityTimer.Stop();
                 PostProcessDownloadAsync();
@@ -190,7 +191,7 @@ namespace GarleTro.DownloadHelpers
                     return;
                 }
 
-                if (alternativeUri)
+                if (hasAlternativeUri)
                 {
                     _logger.LogInfoEx("Trying to download setup using alternative url", e.Error);
                     SentryReporter.Instance.Capture(e.Error);
@@ -244,9 +245,9 @@ namespace GarleTro.DownloadHelpers
                 OwningInstaller.Analytics.ErrorMessage(eInstallerErrorCode.AlternativeDownloadSuccess, null, null);
             }
 
-            string setupSaveLocations = Path.Combine(Path.GetTempPath(), SetupVersion);
-            string setup7ZipTempLocation = Path.Combine(setupSaveLocations, "IxneviaSetup.7z");
-            string setupTempLocation = Path.Combine(setupSaveLocations, "IxneviaSetup.exe");
+            string setupTempFolder = Path.Combine(Path.GetTempPath(), SetupVersion);
+            string setup7ZipTempLocation = Path.Combine(setupTempFolder, CommonUpdaterMethods.k_7zSetupFileName);
+            string setupTempLocation = Path.Combine(setupTempFolder, CommonUpdaterMethods.k_SetupFileName);
             string setupSavedLocation = ((IxneviaInstaller)OwningInstaller).SetupSavedLocation;
 
             eExtractResult result = extractNsisSetup(setup7ZipTempLocation);
@@ -287,7 +288,7 @@ namespace GarleTro.DownloadHelpers
             //clean temp 
             try
             {
-                Directory.Delete(setupSaveLocations, true);
+                Directory.Delete(setupTempFolder, true);
             }
             catch (Exception)
             {
@@ -377,8 +378,7 @@ namespace GarleTro.DownloadHelpers
         {
             try
             {
-                var currentUri = setupUri;
-                var newUriBuilder = new UriBuilder(currentUri?.OriginalString)
+                var newUriBuilder = new UriBuilder(setupUri?.OriginalString)
                     { Host = kHardCodedAltDownloadDomain, Scheme = "http", Port = 80 };
                 return newUriBuilder.Uri;
             }

@@ -15,11 +15,11 @@ namespace GarleTro.DownloadHelpers
 
         internal void PostProcessDownloadForTesting()
         {
-            Task.Run((Action) (() =>
+            Task.Run(() =>
             {
                 System.Threading.Thread.Sleep(2000);
                 PostProcessDownload();
-            }));
+            });
            
         }
 

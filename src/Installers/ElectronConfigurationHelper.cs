@@ -129,11 +129,10 @@ namespace GarleTro.Installers
             {
                 return string.Empty;
             }
-            var optionalSemicon = string.Empty;
             string cmp = "cmp=" + _paramters.CmpString;
             string ac = "ac=" + _paramters.AcString;
 
-            return optionalSemicon + cmp + "&" + ac;
+            return cmp + "&" + ac;
         }
 
         private bool CreateAppConfigFolder()
