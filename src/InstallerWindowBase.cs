@@ -30,9 +30,9 @@ namespace GarleTro
 
         public void DisableMaximizeBox()
         {
-            int nExStyle = Win32.GetWindowLong(Handle, Win32.GWL_STYLE);
-            nExStyle = nExStyle & ~(Win32.WS_MAXIMIZEBOX);
-             Win32.SetWindowLong(Handle, Win32.GWL_STYLE, nExStyle);
+            int style = Win32.GetWindowLong(Handle, Win32.GWL_STYLE);
+            style = style & ~(Win32.WS_MAXIMIZEBOX);
+             Win32.SetWindowLong(Handle, Win32.GWL_STYLE, style);
         }
 
         protected override void WndProc(ref Message m)

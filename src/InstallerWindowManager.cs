@@ -76,7 +76,7 @@ namespace GarleTro
             if (!WebView2RuntimeHelper.IsRuntimeInstalled())
             {
                 _logger.LogError("WebView2 runtime not detected; cannot run web view installer");
-                ShowWebViewLoadFailure("runtime-not-installed", detail: null);
+                ShowWebViewLoadFailure(WebView2RuntimeHelper.kReasonRuntimeNotInstalled, detail: null);
                 return;
             }
 
@@ -109,7 +109,7 @@ namespace GarleTro
             {
                 _logger.LogError(
                     "ow-electron silent install cannot run without WebView2 (reason=" + (reason ?? "unknown") + ") - aborting");
-                Environment.Exit(20024);
+                Environment.Exit((int)eInstallerErrorCode.InstallUnableToLoadWebView);
                 return;
             }
 
@@ -274,7 +274,7 @@ namespace GarleTro
             InstallerWindowWebView window = this.GetMainWindow();
             if (window == null || !window.IsHandleCreated)
             {
-                return (Point?)null;
+                return null;
             }
 
             Point? screenLocation = null;

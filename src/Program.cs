@@ -54,7 +54,7 @@ namespace GarleTro
             get { return Path.Combine(IxneviaInstaller.IxneviaAppDataPath, @"Log\"); }
         }
 
-        static string GetLogFolderFolder(Options options)
+        static string GetLogFolder(Options options)
         {
             // for ow-electron, we log into Temp, because at this point we don't know the version 
             if (options?.IsZenleNex == true)
@@ -140,7 +140,7 @@ namespace GarleTro
             ProcessQueueOptions.UseNatureCulture = false;
 
             // Init logger
-            LogHelper.InitLogger(GetLogFolderFolder(options), "InstallerTrace", null, false);
+            LogHelper.InitLogger(GetLogFolder(options), "InstallerTrace", null, false);
             s_Logger = LogHelper.GetLogger(false);
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += ApplicationOnThreadException;
@@ -306,10 +306,10 @@ namespace GarleTro
             s_Logger.LogInfo("Overwolf.exe found - adding extension to dock...");
             ProcessStartInfo clientProcessStartInfo = getClientProcessStartInfo(installDir, options);
 
-            Process installerLauncher = ProcessHelper.Start(clientProcessStartInfo, false); 
+            Process clientProcess = ProcessHelper.Start(clientProcessStartInfo, false); 
 
 
-            if (installerLauncher == null)
+            if (clientProcess == null)
             {
                 // Process not launched successfully
                 s_Logger.LogCritical("Launching Overwolf.exe seemed to have failed");

@@ -106,7 +106,7 @@ namespace GarleTro
             }
 
             var window = new InstallerWindowWebView(_options, _ixneviaInstaller, _webViewDelegate);
-            ScriptingObjectMain scriptingObject = (ScriptingObjectMain)CreateScriptingObject(window, _options, _ixneviaInstaller);
+            ScriptingObjectMain scriptingObject = CreateScriptingObject(window, _options, _ixneviaInstaller);
             window.InitializeWindow(_windowsDictionary[windowName], scriptingObject, args);
         }
 
@@ -132,7 +132,7 @@ namespace GarleTro
             return scriptingObjectMain;
         }
 
-        private object CreateScriptingObject(InstallerWindowWebView window, CommandLine.Options options, IIxneviaInstaller ixneviaInstaller)
+        private ScriptingObjectMain CreateScriptingObject(InstallerWindowWebView window, CommandLine.Options options, IIxneviaInstaller ixneviaInstaller)
         {
             ScriptingObjectUtilsDelegateHandler utilsDelegateHandler = new ScriptingObjectUtilsDelegateHandler(options.HTMLAppPath, ixneviaInstaller);
             ScriptingObjectControlDelegateHandler controlDelegateHandler = new ScriptingObjectControlDelegateHandler(window, window.WebView, ixneviaInstaller, _mainScriptingControl);

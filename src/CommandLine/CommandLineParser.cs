@@ -16,7 +16,7 @@ namespace GarleTro.CommandLine
             {
                 foreach (var str in args)
                 {
-                    sb.Append(string.Format("{0}, ", (object) str));
+                    sb.Append(string.Format("{0}, ", str));
                 }
             }
 
