@@ -32,17 +32,17 @@ namespace GarleTro.WareDetection
                 return false;
             }
 
-            var steamInstallPath = GetSteamGameManifestPath(steamGameId);
-            if (steamInstallPath == null)
+            var manifestPath = GetSteamGameManifestPath(steamGameId);
+            if (manifestPath == null)
             {
                 return false;
             }
 
-            var installFlagState = GetSteamGameManifestProperty(steamInstallPath, kGameInstallStateFlagKey);
+            var installFlagState = GetSteamGameManifestProperty(manifestPath, kGameInstallStateFlagKey);
             var gameIsInstalled = kGameInstalledStateValues.Contains(installFlagState);
             if (gameIsInstalled)
             {
-                var installDir = GetSteamGameManifestProperty(steamInstallPath, "installdir");
+                var installDir = GetSteamGameManifestProperty(manifestPath, "installdir");
                 foreach (var libraryPath in SteamLibraries)
                 {
                     var finalPath = new DirectoryInfo(Path.Combine(libraryPath, "steamapps/common/" + installDir));

@@ -61,9 +61,9 @@ namespace GarleTro.WareDetection
 
             try
             {
-                var gameID = vTable["Software"]["valve"]["Steam"]["apps"][steamGameId]["LastPlayed"] as VdfInteger;
+                var lastPlayed = vTable["Software"]["valve"]["Steam"]["apps"][steamGameId]["LastPlayed"] as VdfInteger;
 
-                return DateHelper.ConvertUnixTimeToUTC(gameID.Content);
+                return DateHelper.ConvertUnixTimeToUTC(lastPlayed.Content);
             }
             catch
             {

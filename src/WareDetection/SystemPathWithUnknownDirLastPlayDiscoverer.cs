@@ -23,16 +23,16 @@ namespace GarleTro.WareDetection
                     return DateTime.MinValue;
                 }
 
-                foreach (var curicrctory in dirInfo.GetDirectories())
+                foreach (var curSubDirectory in dirInfo.GetDirectories())
                 {
-                    var curdirectory = curicrctory.FullName + pathTokens[1];
-                    var fileInfo = new FileInfo(curdirectory);
+                    var curPath = curSubDirectory.FullName + pathTokens[1];
+                    var fileInfo = new FileInfo(curPath);
                     if (fileInfo.Exists)
                     {
                         return fileInfo.LastWriteTimeUtc;
                     }
 
-                    dirInfo = new DirectoryInfo(curdirectory);
+                    dirInfo = new DirectoryInfo(curPath);
                     if (dirInfo.Exists)
                     {
                         return dirInfo.LastWriteTimeUtc;
